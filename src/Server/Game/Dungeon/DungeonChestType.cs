@@ -1,0 +1,13 @@
+namespace Server.Game.Dungeon;
+
+/// <summary>
+/// Explicit values keep the stored and sent numbers stable if members are reordered.
+/// </summary>
+public enum DungeonChestType
+{
+    Iron = 0,
+    Bronze = 1,
+    Silver = 2,
+    Gold = 3,
+    Red = 4,
+}
