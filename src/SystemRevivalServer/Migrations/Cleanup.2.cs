@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace SystemRevivalServer.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(GameDbContext))]
-    [Migration("20251226145940_Cleanup")]
     public partial class Cleanup : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace SystemRevivalServer.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(GameDbContext))]
-    [Migration("20251226172112_Cleanup unused code")]
     public partial class Cleanupunusedcode : Migration
     {
         /// <inheritdoc />

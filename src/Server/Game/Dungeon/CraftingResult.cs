@@ -28,6 +28,6 @@ namespace Server.Game.Dungeon
         /// <summary>
         /// This starts as an empty list, so callers can append roll entries without a null check.
         /// </summary>
-        public List<(string item, int roll)> RollResults { get; set; } = new();
+        public List<(string Stat, int Value)> RollResults { get; set; } = new();
     }
 }

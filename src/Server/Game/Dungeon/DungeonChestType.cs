@@ -10,4 +10,7 @@ public enum DungeonChestType
     Silver = 2,
     Gold = 3,
     Red = 4,
+    Normal = 5,
+    Common = 6,
+    Boss = 7,
 }

@@ -7,7 +7,6 @@ using DataServer.Data.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Server.Games._2DGame.Comm.Contracts;
 using Server.Networking;
 using Server.Networking.Handling;
 using Server.Networking.Messages;

@@ -72,7 +72,7 @@ namespace Server.Game.Dungeon
                 
                 if (session.CurrentDungeonId.HasValue)
                 {
-                    _ = RemoveFromDungeonAsync(session, lostLoot: false, CancellationToken.None);
+                    _ = RemoveFromDungeonAsync(session, extracted: false, CancellationToken.None);
                 }
                 _log.LogInformation("Dungeon session cleaned up for connection {Id}", connectionId);
             }
@@ -394,7 +394,7 @@ namespace Server.Game.Dungeon
             }
             
             // Check if player is in hub (not in dungeon)
-            if (session.State != DungeonPlayerState.InHub)
+            if (session.State != PlayerState.InHub)
             {
                 await SendAsync(connection, 614,
                     new { success = false, error = "not_in_hub", message = "You must be in the hub to access your stash." }, ct);

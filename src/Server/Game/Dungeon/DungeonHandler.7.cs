@@ -1,6 +1,4 @@
 using System.Security.Cryptography;
-using Server.Data.Enums;
-using Server.Data.Models.Dungeon;
 using Microsoft.EntityFrameworkCore;
 using DataServer.Data;
 using DataServer.Data.Entities;
@@ -8,10 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Server.Networking;
 using Server.Networking.Handling;
-using Server.Networking.Packets.Client;
-using Server.Networking.Packets.Server;
-using ServerClass = DataServer.Data.Entities.DungeonCharacterClass;
-using Character = DataServer.Data.Entities.Character;
 
 namespace Server.Game.Dungeon;
 

@@ -5,7 +5,6 @@ using DataServer.Data;
 using DataServer.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Server.Game.Scene;
 using Server.Networking;
 using Server.Networking.Handling;
 

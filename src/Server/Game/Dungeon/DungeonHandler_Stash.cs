@@ -33,7 +33,7 @@ namespace Server.Game.Dungeon
                 return;
             }
 
-            if (session.State != DungeonPlayerState.InHub)
+            if (session.State != PlayerState.InHub)
             {
                 await SendAsync(connection, PacketId.UiAlertResponse,
                     new { success = false, error = "not_in_hub", message = "You must be in the hub to access your stash." }, ct);

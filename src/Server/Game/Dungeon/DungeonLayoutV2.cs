@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Server.DataServer.Data.Entities;
+using DataServer.Data.Entities;
 namespace Server.Game.Dungeon;
 /// <summary>
 /// Dungeon layout with the extra data clients need to render it: tile artwork, tile sheets, placed

@@ -1,5 +1,5 @@
 using System;
-using Server.DataServer.Data.Entities; using Server.DataServer.Data.Enums;
+using DataServer.Data.Entities; using DataServer.Data.Enums;
 namespace Server.Game.Dungeon;
 /// <summary>
 /// Connection and Character start null despite their non-nullable types and must be set before use.

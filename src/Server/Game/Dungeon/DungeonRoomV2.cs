@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Server.DataServer.Data.Entities;
+using DataServer.Data.Entities;
 namespace Server.Game.Dungeon;
 public class DungeonRoomV2 : DungeonRoom
 {

@@ -50,14 +50,14 @@ public class DungeonSimulation
 
     public DungeonSimulation(DungeonLayout layout, int tier, Dictionary<int, DungeonMobDefinition> mobDefinitions, int bracketMin = 1,
         Dictionary<int, MobAbilityDefinition>? abilityDefinitions = null,
-        Dictionary<int, string?>? spriteConfigs = null)
+        Dictionary<int, string?>? mobSpriteConfigs = null)
     {
         Layout = layout;
         Tier = tier;
         BracketMin = bracketMin;
         _mobDefinitions = mobDefinitions;
         _abilityDefinitions = abilityDefinitions;
-        _spriteConfigs = spriteConfigs;
+        _spriteConfigs = mobSpriteConfigs;
 
         SpawnMobs();
         InitializeChests();

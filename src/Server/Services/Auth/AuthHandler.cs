@@ -103,7 +103,7 @@ public sealed class AuthHandler : IClientMessageHandler
         }
 
         await _ctx.ReplyObjectAsync(connection, 111,
-            new AuthLoginResponse(ok, error, token, accountId), ct);
+            new AuthLoginResponse(ok, error, token, accountId, null), ct);
     }
 
     private async Task HandleAuthWithTokenAsync(IConnection connection, ReadOnlyMemory<byte> payload, CancellationToken ct)

@@ -11,14 +11,6 @@ namespace Server.Services.Auth;
 // Auth Repository Contract
 // - Wraps EF Core access behind a clean interface so business logic is testable
 // -----------------------------------------------------------------------------
-public interface IAccountsRepository
-{
-    Task<DataServer.Data.Account?> FindByUsernameAsync(string username, CancellationToken ct = default);
-    Task<DataServer.Data.Account?> FindByEmailAsync(string email, CancellationToken ct = default);
-    Task<DataServer.Data.Account> AddAsync(DataServer.Data.Account account, CancellationToken ct = default);
-    Task AddSessionAsync(DataServer.Data.Session s, CancellationToken ct = default);
-}
-
 public sealed class AccountsRepository : IAccountsRepository
 {
     private readonly GameDbContext _db;

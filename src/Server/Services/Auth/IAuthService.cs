@@ -9,7 +9,7 @@ public interface IAuthService
     /// <summary>
     /// Registriert einen neuen Account. Liefert (ok, errorCode).
     /// </summary>
-    Task<(bool ok, string? error)> RegisterAsync(
+    Task<(bool Ok, string? Error)> RegisterAsync(
         string username,
         string password,
         string email,
@@ -19,7 +19,7 @@ public interface IAuthService
     /// Login per Username ODER Email + Passwort.
     /// Liefert (ok, error, token, accountId).
     /// </summary>
-    Task<(bool ok, string? error, string? token, ulong accountId)> LoginAsync(
+    Task<(bool Ok, string? Error, string? Token, ulong AccountId)> LoginAsync(
         string usernameOrEmail,
         string password,
         string ip,
@@ -30,7 +30,7 @@ public interface IAuthService
     /// <summary>
     /// Validiert ein Bearer-Token und gibt die AccountId zurück.
     /// </summary>
-    Task<(bool ok, string? error, ulong accountId)> ValidateTokenAsync(
+    Task<(bool Ok, string? Error, ulong AccountId)> ValidateTokenAsync(
         string token,
         CancellationToken ct = default);
 }

@@ -40,11 +40,11 @@ public class IndexModel : AdminPageModel
             // A missing or non-numeric key leaves the count at 0, and a Redis failure is only
             // logged, so the page still renders, showing zeros.
             var playerCount = await _redis.Db.StringGetAsync("stats:players");
-            if (playerCount.HasValue && int.TryParse(playerCount, out int count))
+            if (playerCount.HasValue && int.TryParse((string?)playerCount, out int count))
                 ConnectedPlayers = count;
 
             var dungeonCount = await _redis.Db.StringGetAsync("stats:dungeons");
-            if (dungeonCount.HasValue && int.TryParse(dungeonCount, out int dCount))
+            if (dungeonCount.HasValue && int.TryParse((string?)dungeonCount, out int dCount))
                 ActiveDungeons = dCount;
         }
         catch (Exception ex)
