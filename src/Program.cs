@@ -65,6 +65,7 @@ internal class Program
             .Validate(o => !string.IsNullOrWhiteSpace(o.ConnectionString), "DB connection string required")
             .ValidateOnStart();
 
+        builder.Services.AddSingleton<IDatabaseManager, DatabaseManager>();
         builder.Services.AddSingleton<IRedisManager, RedisManager>();
 
         builder.Services.AddScoped<IAccountsRepository, AccountsRepository>();
@@ -107,6 +108,9 @@ internal class Program
         // =========================================================
         // DUNGEON/CRAFTING INITIALIZATION
         // =========================================================
+        using (var scope = app.Services.CreateScope())
+            await DatabaseInitializer.InitializeAsync(scope.ServiceProvider.GetRequiredService<GameDbContext>());
+
         DungeonHandler dungeonHandler = app.Services.GetRequiredService<DungeonHandler>();
         // Both handlers finish initializing before any listener starts, so the first messages find
         // them ready; a failure here aborts startup.
