@@ -23,7 +23,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public int HttpPort { get; private set; }
     public int TcpPort { get; private set; }
     public string BaseUrl => $"http://127.0.0.1:{HttpPort}";
-    public int RedisDb => 9;
+    public int RedisDb { get; } = int.Parse(Env("TEST_REDIS_DB", "9"));
     public Dictionary<string, string> ExtraEnvironment { get; } = new();
 
     public static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;

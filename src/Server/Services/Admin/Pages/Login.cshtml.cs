@@ -27,13 +27,14 @@ public class LoginModel : PageModel
     [BindProperty]
     public string Password { get; set; } = "";
     
-    public void OnGet()
+    public IActionResult OnGet()
     {
         // If already logged in, redirect to admin
         if (HttpContext.Session.GetString("AdminId") != null)
         {
-            Response.Redirect("/admin");
+            return Redirect("/admin");
         }
+        return Page();
     }
     
     public async Task<IActionResult> OnPostAsync()
