@@ -23,7 +23,10 @@ public sealed class ServerFixture : IAsyncLifetime
     public int HttpPort { get; private set; }
     public int TcpPort { get; private set; }
     public string BaseUrl => $"http://127.0.0.1:{HttpPort}";
-    public int RedisDb { get; } = int.Parse(Env("TEST_REDIS_DB", "9"));
+    private static int _instances;
+    /// <summary>Each fixture gets a Redis database of its own (TEST_REDIS_DB for the first), so
+    /// servers that run side by side don't share the keys of equal account ids.</summary>
+    public int RedisDb { get; } = (int.Parse(Env("TEST_REDIS_DB", "9")) + Interlocked.Increment(ref _instances) - 1) % 16;
     public Dictionary<string, string> ExtraEnvironment { get; } = new();
 
     public static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;
