@@ -4,4 +4,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/services.sh
-dotnet test Server.slnx -c Release --logger "console;verbosity=normal" "$@"
+out=$(mktemp)
+rc=0
+dotnet test Server.slnx -c Release --logger "console;verbosity=normal" "$@" 2>&1 | tee "$out" || rc=$?
+passed=$(grep -E '^\s+Passed: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+' || echo 0)
+failed=$(grep -E '^\s+Failed: [0-9]+' "$out" | tail -1 | grep -oE '[0-9]+' || echo 0)
+rm -f "$out"
+echo "tests: $passed passed, $failed failed"
+exit $rc
