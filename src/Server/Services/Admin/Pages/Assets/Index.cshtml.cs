@@ -58,6 +58,12 @@ public class IndexModel : AdminPageModel
         _db = db;
         _cdnService = cdnService;
         _httpClientFactory = httpClientFactory!;
+        // Read here, not only on GET, so the hash download of RegisterAsset uses it as well.
+        var cdnUrl = Environment.GetEnvironmentVariable("CDN_BASE_URL");
+        if (!string.IsNullOrEmpty(cdnUrl))
+        {
+            CdnBaseUrl = cdnUrl;
+        }
     }
 
     [FromQuery(Name = "prefix")]
@@ -110,17 +116,13 @@ public class IndexModel : AdminPageModel
     public int TextureCount { get; set; }
     public int SceneCount { get; set; }
     public int ScriptCount { get; set; }
+    [TempData]
     public string? Message { get; set; }
+    [TempData]
     public bool IsError { get; set; }
 
     public async Task OnGetAsync()
     {
-        var cdnUrl = Environment.GetEnvironmentVariable("CDN_BASE_URL");
-        if (!string.IsNullOrEmpty(cdnUrl))
-        {
-            CdnBaseUrl = cdnUrl;
-        }
-
         TrackedCount = await _db.ClientAssets.CountAsync();
         TextureCount = await _db.ClientAssets.CountAsync(a => a.AssetType == ClientAssetType.Texture);
         SceneCount = await _db.ClientAssets.CountAsync(a => a.AssetType == ClientAssetType.Scene);
