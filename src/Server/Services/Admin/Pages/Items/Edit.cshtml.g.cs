@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(Server.Services.Admin.Pages.Items.Services_Admin_Pages_Items_Edit), "mvc.1.0.razor-page", "/Services/Admin/Pages/Items/Edit.cshtml")]
 
 namespace Server.Services.Admin.Pages.Items
 {

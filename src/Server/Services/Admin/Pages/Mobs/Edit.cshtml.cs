@@ -229,7 +229,8 @@ public class EditModel : AdminPageModel
                 // A key whose row was not ticked as looping is stored with Loop false, and its
                 // frame count falls back to 8 when the frames array is shorter or the value is not
                 // an integer.
-                var loop = spriteLoops.Contains(key) || spriteLoops.Contains("new"); // Check if this key was marked as looping
+                // The form's one blank row is last and posts its loop tick as "new".
+                var loop = spriteLoops.Contains(key) || (spriteLoops.Contains("new") && i == spriteKeys.Length - 1); // Check if this key was marked as looping
                 spriteConfig.Animations[key] = new MobSpriteConfig.SpriteAnimation { Frames = frames, Loop = loop };
             }
         }
@@ -344,6 +345,10 @@ public class EditModel : AdminPageModel
                 existing.AttackSpeed = Mob.AttackSpeed;
                 existing.AggroRange = Mob.AggroRange;
                 existing.LeashRange = Mob.LeashRange;
+                existing.Behavior = Mob.Behavior;
+                existing.PreferredRange = Mob.PreferredRange;
+                existing.FleeThreshold = Mob.FleeThreshold;
+                existing.CallForHelpRadius = Mob.CallForHelpRadius;
                 existing.HealthPerTier = Mob.HealthPerTier;
                 existing.DamagePerTier = Mob.DamagePerTier;
                 existing.ArmorPerTier = Mob.ArmorPerTier;
