@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Buffers;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Server.Redis;
 using Server.Services.Auth;
@@ -20,20 +21,22 @@ namespace Server.Networking
         private readonly MessageRouter _router;
         private readonly ISessionRegistry _sessions;
         private readonly IRedisManager _redis;
-        private readonly ISessionAudit _sessionAudit;
+        private readonly IServiceScopeFactory _scopeFactory;
+        private readonly Server.Game.Dungeon.DungeonHandler _dungeon;
         private readonly TimeSpan _tickInterval;
         private readonly TimeSpan _idleTimeout;
         private readonly int _maxConnections;
 
         private readonly ConcurrentDictionary<Guid, IConnection> _connections = new();
 
-        public NetworkManager(ILogger<NetworkManager> log, MessageRouter router, ISessionRegistry sessions, IRedisManager redis, ISessionAudit sessionAudit)
+        public NetworkManager(ILogger<NetworkManager> log, MessageRouter router, ISessionRegistry sessions, IRedisManager redis, IServiceScopeFactory scopeFactory, Server.Game.Dungeon.DungeonHandler dungeon)
         {
             _log = log;
             _router = router;
             _sessions = sessions;
             _redis = redis;
-            _sessionAudit = sessionAudit;
+            _scopeFactory = scopeFactory;
+            _dungeon = dungeon;
             // TICK_RATE_HZ is clamped to 1..120. The default of 20 Hz gives a 50 ms tick.
             var hz = int.TryParse(Environment.GetEnvironmentVariable("TICK_RATE_HZ"), out var h) ? Math.Clamp(h, 1, 120) : 20;
             _tickInterval = TimeSpan.FromMilliseconds(1000.0 / hz);
@@ -180,6 +183,9 @@ namespace Server.Networking
             // receive loop's cleanup therefore closes the connection once.
             if (_connections.TryRemove(conn.Id, out _))
             {
+                _dungeon.OnDisconnect(conn.Id);
+                using var scope = _scopeFactory.CreateScope();
+                var _sessionAudit = scope.ServiceProvider.GetRequiredService<ISessionAudit>();
                 if (_sessions.TryGet(conn.Id, out var accountId, out var token))
                 {
                     // Only bindings with a non-zero account and a token touch Redis.

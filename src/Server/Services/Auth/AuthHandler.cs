@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -15,19 +16,19 @@ namespace Server.Services.Auth;
 public sealed class AuthHandler : IClientMessageHandler
 {
     private readonly ILogger<AuthHandler> _log;
-    private readonly IAuthService _authService;
+    private readonly IServiceScopeFactory _scopeFactory;
     private readonly ISessionRegistry _sessions;
     private readonly IMessageSerializer _serializer;
     private readonly HandlerContext _ctx;
 
     public AuthHandler(
         ILogger<AuthHandler> log,
-        IAuthService authService,
+        IServiceScopeFactory scopeFactory,
         ISessionRegistry sessions,
         IMessageSerializer serializer)
     {
         _log = log;
-        _authService = authService;
+        _scopeFactory = scopeFactory;
         _sessions = sessions;
         _serializer = serializer;
         _ctx = new HandlerContext(serializer);
@@ -68,7 +69,8 @@ public sealed class AuthHandler : IClientMessageHandler
         var request = _serializer.Deserialize<AuthRegisterRequest>(payload);
         // Error codes without a mapping, and a null error, give a null uiMessage. The raw error
         // code is still sent either way.
-        var (ok, error) = await _authService.RegisterAsync(request.Username, request.Password, request.Email, ct);
+        using var scope = _scopeFactory.CreateScope();
+        var (ok, error) = await scope.ServiceProvider.GetRequiredService<IAuthService>().RegisterAsync(request.Username, request.Password, request.Email, ct);
 
         // Map raw error codes to friendly message for the client UI
         var uiMessage = error switch
@@ -91,7 +93,8 @@ public sealed class AuthHandler : IClientMessageHandler
         var userAgent = "gameclient"; // DTO has no UA; client might send later.
 
         // Sessions created here last 24 hours.
-        var (ok, error, token, accountId) = await _authService.LoginAsync(
+        using var scope = _scopeFactory.CreateScope();
+        var (ok, error, token, accountId) = await scope.ServiceProvider.GetRequiredService<IAuthService>().LoginAsync(
             request.UsernameOrEmail, request.Password, ip, userAgent, TimeSpan.FromHours(24), ct);
 
         // The connection is bound only on success with a token. A failed login still gets a 111
@@ -102,14 +105,20 @@ public sealed class AuthHandler : IClientMessageHandler
             _log.LogInformation("Account {AccountId} logged in on {Conn}", accountId, connection.Id);
         }
 
+        // A banned account's reply carries when the ban ends (null for a permanent ban).
+        var repo = scope.ServiceProvider.GetRequiredService<IAccountsRepository>();
+        var bannedUntil = error != "banned" ? null : (request.UsernameOrEmail.Contains('@')
+            ? await repo.FindByEmailAsync(request.UsernameOrEmail, ct) : await repo.FindByUsernameAsync(request.UsernameOrEmail, ct))?.BannedUntil;
+
         await _ctx.ReplyObjectAsync(connection, 111,
-            new AuthLoginResponse(ok, error, token, accountId, null), ct);
+            new AuthLoginResponse(ok, error, token, accountId, bannedUntil), ct);
     }
 
     private async Task HandleAuthWithTokenAsync(IConnection connection, ReadOnlyMemory<byte> payload, CancellationToken ct)
     {
         var request = _serializer.Deserialize<AuthWithTokenRequest>(payload);
-        var (ok, error, accountId) = await _authService.ValidateTokenAsync(request.Token, ct);
+        using var scope = _scopeFactory.CreateScope();
+        var (ok, error, accountId) = await scope.ServiceProvider.GetRequiredService<IAuthService>().ValidateTokenAsync(request.Token, ct);
 
         if (ok)
         {

@@ -84,8 +84,8 @@ public sealed class AdminAuthService : IAdminAuthService
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<GameDbContext>();
 
-        // Only the hash is compared, so Sessions.TokenHash must hold Base64 of the SHA-256 of the
-        // UTF-8 token. The 32 hash bytes give a 44-character string.
+        // Only the hash is compared, so Sessions.TokenHash must hold the lowercase hex SHA-256 of
+        // the UTF-8 token, as game login stores it. The 32 hash bytes give a 64-character string.
         var tokenHash = HashTokenToBase64(token);
         _log.LogDebug("Validating token, computed hash: {Hash}", tokenHash);
         
@@ -122,6 +122,6 @@ public sealed class AdminAuthService : IAdminAuthService
     {
         using var sha256 = System.Security.Cryptography.SHA256.Create();
         var hash = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(token));
-        return Convert.ToBase64String(hash);
+        return Convert.ToHexString(hash).ToLowerInvariant();
     }
 }
