@@ -1,4 +1,5 @@
 #pragma warning disable 1591
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(Server.Services.Admin.Pages.Players.Services_Admin_Pages_Players__ItemTooltip), "mvc.1.0.view", "/Services/Admin/Pages/Players/_ItemTooltip.cshtml")]
 
 namespace Server.Services.Admin.Pages.Players
 {
