@@ -39,8 +39,8 @@ public class AdminPlayersBroadcastTests
         using var admin = await AdminClient.LoginAsync(_f);
         var name = NewName();
         await RegisterAsync(name);
-        Assert.Contains(name, await admin.GetStringAsync($"/admin/players?search={name}&status=active"));
-        Assert.DoesNotContain(name, await admin.GetStringAsync($"/admin/players?search={name}&status=banned"));
+        Assert.Contains($">{name}<", await admin.GetStringAsync($"/admin/players?search={name}&status=active"));
+        Assert.DoesNotContain($">{name}<", await admin.GetStringAsync($"/admin/players?search={name}&status=banned"));
     }
 
     [Fact]
@@ -123,7 +123,7 @@ public class AdminPlayersBroadcastTests
         foreach (var def in new[] { 14, 21 })
         {
             var itemName = (string)(await _f.ScalarAsync("SELECT Name FROM dungeon_item_definitions WHERE Id=@i", ("@i", def)))!;
-            Assert.Contains(WebUtility.HtmlEncode(itemName), html);
+            Assert.True(html.Contains(WebUtility.HtmlEncode(itemName)), html[html.IndexOf("<main>")..]);
             Assert.Contains($"ID: {def}</p>", html);
         }
     }
