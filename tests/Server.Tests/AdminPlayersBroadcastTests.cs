@@ -53,22 +53,24 @@ public class AdminPlayersBroadcastTests
         Assert.Equal(20, Convert.ToInt32(await _f.ScalarAsync("SELECT Role FROM accounts WHERE Id=@id", ("@id", id))));
     }
 
-    [Fact]
-    public async Task BanRefusesGameLoginAndUnbanLiftsIt()
+    [Theory]
+    [InlineData("permanent", "", "SELECT IsBanned FROM accounts WHERE Id=@id")]
+    [InlineData("temporary", "2099-01-01T00:00", "SELECT IFNULL(BannedUntil > UTC_TIMESTAMP(), 0) FROM accounts WHERE Id=@id")]
+    public async Task BanRefusesGameLoginAndUnbanLiftsIt(string banType, string bannedUntil, string bannedSql)
     {
         using var admin = await AdminClient.LoginAsync(_f);
         var name = NewName();
         var id = await RegisterAsync(name);
         var page = $"/admin/players/edit?id={id}";
 
-        await admin.PostFormAsync("/admin/players/edit?handler=Ban", Form("accountId", $"{id}", "banType", "permanent", "bannedUntil", ""), page);
-        Assert.True(Convert.ToBoolean(await _f.ScalarAsync("SELECT IsBanned FROM accounts WHERE Id=@id", ("@id", id))));
+        await admin.PostFormAsync("/admin/players/edit?handler=Ban", Form("accountId", $"{id}", "banType", banType, "bannedUntil", bannedUntil), page);
+        Assert.True(Convert.ToBoolean(await _f.ScalarAsync(bannedSql, ("@id", id))));
         var refused = await GameLoginAsync(name);
         Assert.False(refused.GetProperty("ok").GetBoolean());
         Assert.Equal("banned", refused.GetProperty("error").GetString());
 
         await admin.PostFormAsync("/admin/players/edit?handler=Unban", Form("accountId", $"{id}"), page);
-        Assert.False(Convert.ToBoolean(await _f.ScalarAsync("SELECT IsBanned FROM accounts WHERE Id=@id", ("@id", id))));
+        Assert.False(Convert.ToBoolean(await _f.ScalarAsync(bannedSql, ("@id", id))));
         Assert.True((await GameLoginAsync(name)).GetProperty("ok").GetBoolean());
     }
 
@@ -115,39 +117,37 @@ public class AdminPlayersBroadcastTests
     }
 
     [Fact]
-    public async Task CharacterPageRendersItemsWithTooltip()
-    {
-        using var admin = await AdminClient.LoginAsync(_f);
-        var (charId, _, _) = await CharacterWithItemsAsync();
-        var html = await admin.GetStringAsync($"/admin/players/character?id={charId}");
-        foreach (var def in new[] { 14, 21 })
-        {
-            var itemName = (string)(await _f.ScalarAsync("SELECT Name FROM dungeon_item_definitions WHERE Id=@i", ("@i", def)))!;
-            Assert.True(html.Contains(WebUtility.HtmlEncode(itemName)), html[html.IndexOf("<main>")..]);
-            Assert.Contains($"ID: {def}</p>", html);
-        }
-    }
-
-    [Theory]
-    [InlineData("UpdateBasic", "SELECT Gold FROM dungeon_characters WHERE Id=@c", 777)]
-    [InlineData("UpdateStats", "SELECT Dexterity FROM dungeon_characters WHERE Id=@c", 7)]
-    [InlineData("UpdateItem", "SELECT Quantity FROM dungeon_character_items WHERE CharacterId=@c", 5)]
-    [InlineData("UpdateStashItem", "SELECT Quantity FROM dungeon_stash_items WHERE CharacterId=@c", 3)]
-    public async Task CharacterUpdatesAreStored(string handler, string sql, long expected)
+    public async Task CharacterPageRendersItemsWithTooltipAndStoresEdits()
     {
         using var admin = await AdminClient.LoginAsync(_f);
         var (charId, itemId, stashId) = await CharacterWithItemsAsync();
-        var form = handler switch
+        var page = $"/admin/players/character?id={charId}";
+        var html = await admin.GetStringAsync(page);
+        foreach (var def in new[] { 14, 21 })
         {
-            "UpdateBasic" => Form("name", "Renamed", "level", "2", "experience", "10", "gold", "777", "unspentStatPoints", "0", "currentHealth", "40", "currentMana", "10"),
-            "UpdateStats" => Form("strength", "2", "intelligence", "3", "wisdom", "4", "endurance", "5", "dexterity", "7"),
-            "UpdateItem" => Form("itemId", $"{itemId}", "quantity", "5", "slotIndex", "6"),
-            _ => Form("stashItemId", $"{stashId}", "quantity", "3", "slotIndex", "1"),
+            var itemName = (string)(await _f.ScalarAsync("SELECT Name FROM dungeon_item_definitions WHERE Id=@i", ("@i", def)))!;
+            Assert.Contains(WebUtility.HtmlEncode(itemName), html);
+            Assert.Contains($"ID: {def}</p>", html);
+        }
+
+        var edits = new (string handler, Dictionary<string, string> form, string sql, long expected)[]
+        {
+            ("UpdateBasic", Form("name", "Renamed", "level", "2", "experience", "10", "gold", "777", "unspentStatPoints", "0", "currentHealth", "40", "currentMana", "10"),
+                "SELECT Gold FROM dungeon_characters WHERE Id=@c", 777),
+            ("UpdateStats", Form("strength", "2", "intelligence", "3", "wisdom", "4", "endurance", "5", "dexterity", "7"),
+                "SELECT Dexterity FROM dungeon_characters WHERE Id=@c", 7),
+            ("UpdateItem", Form("itemId", $"{itemId}", "quantity", "5", "slotIndex", "6"),
+                "SELECT Quantity FROM dungeon_character_items WHERE CharacterId=@c", 5),
+            ("UpdateStashItem", Form("stashItemId", $"{stashId}", "quantity", "3", "slotIndex", "1"),
+                "SELECT Quantity FROM dungeon_stash_items WHERE CharacterId=@c", 3),
         };
-        form["characterId"] = $"{charId}";
-        var res = await admin.PostFormAsync($"/admin/players/character?handler={handler}", form, $"/admin/players/character?id={charId}");
-        Assert.Equal(HttpStatusCode.Redirect, res.StatusCode);
-        Assert.Equal(expected, Convert.ToInt64(await _f.ScalarAsync(sql, ("@c", charId))));
+        foreach (var (handler, form, sql, expected) in edits)
+        {
+            form["characterId"] = $"{charId}";
+            var res = await admin.PostFormAsync($"/admin/players/character?handler={handler}", form, page);
+            Assert.Equal(HttpStatusCode.Redirect, res.StatusCode);
+            Assert.Equal(expected, Convert.ToInt64(await _f.ScalarAsync(sql, ("@c", charId))));
+        }
     }
 
     [Fact]
