@@ -186,7 +186,9 @@ public class AdminPlayersBroadcastTests
     {
         using var admin = await AdminClient.LoginAsync(_f);
         Assert.Equal(HttpStatusCode.MethodNotAllowed, (await admin.Http.GetAsync("/admin/api")).StatusCode);
-        var token = AdminClient.AntiforgeryToken(await admin.GetStringAsync("/admin/broadcast"));
+        var broadcast = await admin.GetStringAsync("/admin/broadcast");
+        Assert.Contains("action=\"/admin/api?type=all&amp;handler=RefreshCache\"", broadcast);
+        var token = AdminClient.AntiforgeryToken(broadcast);
         using var req = new HttpRequestMessage(HttpMethod.Post, "/admin/api?handler=RefreshCache&type=recipes");
         req.Headers.Add("RequestVerificationToken", token);
         var res = await admin.Http.SendAsync(req);
