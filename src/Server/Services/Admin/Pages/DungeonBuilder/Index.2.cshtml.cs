@@ -2,6 +2,8 @@
 
 using System.Linq;
 
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(Server.Services.Admin.Pages.DungeonBuilder.Services_Admin_Pages_DungeonBuilder_Index), "mvc.1.0.razor-page", "/Services/Admin/Pages/DungeonBuilder/Index.cshtml")]
+
 namespace Server.Services.Admin.Pages.DungeonBuilder
 {
     /// <summary>

@@ -1,5 +1,7 @@
 #pragma warning disable 1591
 
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(Server.Services.Admin.Pages.DungeonBuilder.Services_Admin_Pages_DungeonBuilder_TestGen), "mvc.1.0.razor-page", "/Services/Admin/Pages/DungeonBuilder/TestGen.cshtml")]
+
 namespace Server.Services.Admin.Pages.DungeonBuilder
 {
     /// <summary>

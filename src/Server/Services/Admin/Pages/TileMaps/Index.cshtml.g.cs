@@ -1,3 +1,5 @@
+[assembly: Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(Server.Services.Admin.Pages.TileMaps.Services_Admin_Pages_TileMaps_Index), "mvc.1.0.razor-page", "/Services/Admin/Pages/TileMaps/Index.cshtml")]
+
 namespace Server.Services.Admin.Pages.TileMaps
 {
     #line default
