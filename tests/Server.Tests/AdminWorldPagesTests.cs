@@ -161,7 +161,7 @@ public class AdminWorldPagesTests
     }
 
     [Fact]
-    public async Task AuthoredPaletteAndRoomsDriveTestGenAndGenerators()
+    public async Task AuthoredPaletteAndRoomsDriveGeneratorsAndTheGame()
     {
         using var a = await AdminClient.LoginAsync(_f);
         var u = U();
@@ -201,5 +201,13 @@ public class AdminWorldPagesTests
         Assert.Contains(v2.Rooms.OfType<DungeonRoomV2>(), r => r.TemplateName == "v2" + u);
         Assert.Contains(v2.TileDetails, t => t.TileDefinitionId == floorDef);
         await _f.ExecuteAsync("DELETE FROM room_templates WHERE Id=@id", ("@id", rt));
+
+        // Entered from the game, the dungeon's enter reply carries the authored tile sheet.
+        await using var game = await GameClient.ConnectAsync(_f);
+        await game.RegisterAndLoginAsync();
+        await game.RequestAsync(200, new { }, 200);
+        var enter = await game.RequestAsync(300, new { tier = 1 }, 301, 30000);
+        Assert.True(enter.GetProperty("ok").GetBoolean(), enter.ToString());
+        Assert.Contains(enter.GetProperty("tileSheets").EnumerateArray(), s => s.GetProperty("id").GetInt32() == sheet && s.GetProperty("path").GetString() == $"textures/tilemaps/gen{u}.png");
     }
 }
