@@ -47,6 +47,7 @@ public class DungeonPersistence
     [Column(TypeName = "json")]
     public string? LootChestStateJson { get; set; }
 
+    [ForeignKey(nameof(CreatorCharacterId))]
     public virtual DungeonCharacter Creator { get; set; } = null!;
 }
 

@@ -41,10 +41,10 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         foreach (var (id, dungeon) in _dungeons)
         {
             // A run is joinable only if all of these hold: same tier, same bracket (compared by
-            // its minimum), still Exploring, under 20 players, and its join window open.
+            // its minimum), still Active, under 20 players, and its join window open.
             if (dungeon.Tier == tier &&
                 dungeon.LevelBracketMin == bracketMin &&
-                dungeon.Simulation.Phase == DungeonPhase.Exploring &&
+                dungeon.Simulation.Phase == DungeonPhase.Active &&
                 dungeon.Simulation.Players.Count < 20 &&
                 dungeon.IsJoinWindowOpen)
             {

@@ -21,7 +21,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
 
         // Live (in-memory) dungeons first.
         var liveDungeons = _dungeons.Values
-            .Where(d => d.Simulation.Phase == DungeonPhase.LobbyOpen && !d.BossKilled)
+            .Where(d => d.Simulation.Phase == DungeonPhase.Active && !d.BossKilled)
             .Select(d => new
             {
                 id = d.Id.ToString(),
