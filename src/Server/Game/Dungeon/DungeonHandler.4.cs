@@ -508,8 +508,8 @@ public sealed partial class DungeonHandler : IClientMessageHandler
                 preservedMobs.Count);
         }
 
-        // Regenerate mobs using the same seed (layout is same)
-        var layout = DungeonGenerator.Generate(instance.Seed, instance.Tier);
+        // Regenerate mobs from the instance's own layout (V3/V2 maps are not what V1 makes of the seed)
+        var layout = instance.Simulation.Layout;
 
         // Create fresh simulation's mobs
         var tempSimulation = new DungeonSimulation(layout, instance.Tier, _mobDefinitions, instance.LevelBracketMin, mobSpriteConfigs: _mobSpriteConfigs);
