@@ -255,7 +255,7 @@ public class DungeonLifecycleTests
         var first = Id(await a.RequestAsync(312, new { tier }, 301, 60000));
         var redis = await _f.RedisAsync();
         var others = new List<GameClient>();
-        for (int i = 0; i < 20; i++) others.Add(await TokenPlayerAsync(redis)); // one at a time: parallel logins trip the auth DbContext
+        for (int i = 0; i < 20; i++) others.Add(await TokenPlayerAsync(redis));
         try
         {
             // Same tier and bracket: quick-join lands in the running dungeon.
