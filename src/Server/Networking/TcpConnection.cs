@@ -21,6 +21,7 @@ namespace Server.Networking
         /// </summary>
         public bool IsAlive => !_isClosed && _tcpClient.Connected;
         public DateTime LastSeenUtc { get; private set; } = DateTime.UtcNow;
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
 
         public TcpConnection(TcpClient tcpClient)
         {
@@ -61,10 +62,16 @@ namespace Server.Networking
                 (byte)((messageLength >> 8) & 0xFF),
                 (byte)(messageLength & 0xFF)
             };
-            await _networkStream.WriteAsync(header, cancellationToken);
-            await _networkStream.WriteAsync(payload, cancellationToken);
-            // The flush follows both writes so that header and payload leave together.
-            await _networkStream.FlushAsync(cancellationToken);
+            // One frame at a time: replies and the tick's state messages are sent concurrently.
+            await _sendLock.WaitAsync(cancellationToken);
+            try
+            {
+                await _networkStream.WriteAsync(header, cancellationToken);
+                await _networkStream.WriteAsync(payload, cancellationToken);
+                // The flush follows both writes so that header and payload leave together.
+                await _networkStream.FlushAsync(cancellationToken);
+            }
+            finally { _sendLock.Release(); }
         }
 
         public ValueTask CloseAsync(string reason, CancellationToken cancellationToken = default)
