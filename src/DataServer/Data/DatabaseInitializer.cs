@@ -7,7 +7,8 @@ namespace DataServer.Data;
 
 /// <summary>
 /// Creates the schema from GameDbContext when the database has none, and then loads the item and
-/// mob definitions of SeedData.json that the default loot tables refer to.
+/// mob definitions of SeedData.json that the default loot tables refer to, and a
+/// default tile sheet with a floor and a wall tile, without which the generators place no mobs.
 /// </summary>
 public static class DatabaseInitializer
 {
@@ -15,6 +16,7 @@ public static class DatabaseInitializer
     {
         public List<DungeonItemDefinition> Items { get; set; } = new();
         public List<DungeonMobDefinition> Mobs { get; set; } = new();
+        public List<TileMapSheet> TileSheets { get; set; } = new();
     }
 
     public static async Task InitializeAsync(GameDbContext db, CancellationToken ct = default)
@@ -27,6 +29,7 @@ public static class DatabaseInitializer
         var seed = await JsonSerializer.DeserializeAsync<SeedFile>(stream, options, ct) ?? new SeedFile();
         db.DungeonItemDefinitions.AddRange(seed.Items);
         db.DungeonMobDefinitions.AddRange(seed.Mobs);
+        db.TileMapSheets.AddRange(seed.TileSheets);
         await db.SaveChangesAsync(ct);
     }
 }
