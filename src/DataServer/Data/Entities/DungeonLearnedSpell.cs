@@ -23,5 +23,6 @@ public class DungeonLearnedSpell
 
     public virtual DungeonCharacter? Character { get; set; }
 
+    [ForeignKey(nameof(SpellDefinitionId))]
     public virtual DungeonSpellDefinition? Definition { get; set; }
 }

@@ -24,5 +24,6 @@ public class DungeonStashItem
 
     public virtual DungeonCharacter? Character { get; set; }
 
+    [ForeignKey(nameof(ItemDefinitionId))]
     public virtual DungeonItemDefinition? Definition { get; set; }
 }
