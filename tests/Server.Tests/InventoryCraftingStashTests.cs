@@ -346,7 +346,9 @@ public class InventoryCraftingStashTests
         await GiveAsync(p, 11, 0);
         var res = await p.C.RequestAsync(334, new { RecipeId = recipe }, 335);
         Assert.True(res.GetProperty("leveledUp").GetBoolean(), res.ToString());
-        Assert.Equal(2, (await p.C.WaitForAsync(336)).GetProperty("newLevel").GetInt32());
+        var up = await p.C.WaitForAsync(336);
+        Assert.Equal(2, up.GetProperty("newLevel").GetInt32());
+        Assert.Equal(0, up.GetProperty("skillType").GetInt32()); // the recipe's skill (Smithing), not the potion's item type
         var skill = (await p.C.RequestAsync(330, new { }, 331)).GetProperty("skills").GetProperty("0");
         Assert.Equal(2, skill.GetProperty("level").GetInt32());
         Assert.Equal(450 + 13 - 459, skill.GetProperty("xp").GetInt64());

@@ -318,7 +318,7 @@ namespace Server.Game.Dungeon
                     await SendAsync(connection, 336,
                         new
                         {
-                            skillType = (int)(result.OutputItem?.Type).Value,
+                            skillType = (int)(await db.DungeonCraftingRecipes.FindAsync(new object[] { request.RecipeId }, ct))!.SkillType,
                             newLevel = result.NewSkillLevel
                         }, ct);
                 }
