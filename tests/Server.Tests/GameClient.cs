@@ -88,6 +88,12 @@ public sealed class GameClient : IAsyncDisposable
     public async Task<(int op, JsonElement payload)> ReceiveAsync(int timeoutMs = 10000)
     {
         if (_pending.Count > 0) { var p = _pending[0]; _pending.RemoveAt(0); return p; }
+        return await ReadAsync(timeoutMs);
+    }
+
+    /// <summary>Next message from the connection, past the kept ones.</summary>
+    private async Task<(int op, JsonElement payload)> ReadAsync(int timeoutMs)
+    {
         using var cts = new CancellationTokenSource(timeoutMs);
         var body = await ReadFrameAsync(cts.Token);
         using var doc = JsonDocument.Parse(body);
@@ -108,7 +114,7 @@ public sealed class GameClient : IAsyncDisposable
             var left = (int)(deadline - DateTime.UtcNow).TotalMilliseconds;
             if (left <= 0) throw new TimeoutException($"no message {opCode}; pending: {string.Join(",", _pending.Select(p => p.op).Distinct())}");
             (int op, JsonElement payload) m;
-            try { m = await ReceiveAsync(left); }
+            try { m = await ReadAsync(left); }
             catch (OperationCanceledException) { throw new TimeoutException($"no message {opCode}; pending: {string.Join(",", _pending.Select(p => p.op).Distinct())}"); }
             if (m.op == opCode && (match == null || match(m.payload))) return m.payload;
             if (m.op != 401) _pending.Add(m); // state ticks are not kept

@@ -12,6 +12,9 @@ namespace Server.Networking
         private readonly TcpClient _tcpClient;
         private readonly NetworkStream _networkStream;
         private volatile bool _isClosed;
+        // The game sends from several tasks at once (state ticks, loot, chat), so frames are
+        // written one at a time.
+        private readonly SemaphoreSlim _sendLock = new(1, 1);
         
         public Guid Id { get; } = Guid.NewGuid();
         public EndPoint? RemoteEndPoint => _tcpClient.Client.RemoteEndPoint;
@@ -61,10 +64,15 @@ namespace Server.Networking
                 (byte)((messageLength >> 8) & 0xFF),
                 (byte)(messageLength & 0xFF)
             };
-            await _networkStream.WriteAsync(header, cancellationToken);
-            await _networkStream.WriteAsync(payload, cancellationToken);
-            // The flush follows both writes so that header and payload leave together.
-            await _networkStream.FlushAsync(cancellationToken);
+            await _sendLock.WaitAsync(cancellationToken);
+            try
+            {
+                await _networkStream.WriteAsync(header, cancellationToken);
+                await _networkStream.WriteAsync(payload, cancellationToken);
+                // The flush follows both writes so that header and payload leave together.
+                await _networkStream.FlushAsync(cancellationToken);
+            }
+            finally { _sendLock.Release(); }
         }
 
         public ValueTask CloseAsync(string reason, CancellationToken cancellationToken = default)

@@ -162,6 +162,7 @@ namespace Server.Game.Dungeon
                 
                 // Take 10% gold from victim
                 victim.Gold -= goldToTransfer;
+                victimSession.Character.Gold -= goldToTransfer;
                 
                 // The victim's losses are committed before the killer is resolved below. If the
                 // killer mob or killer session is not found, those items and gold go to nobody.

@@ -424,8 +424,6 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         session.Character.CurrentHealth = DungeonCharacterStats.GetMaxHealth(session.Character);
         session.Character.CurrentMana = DungeonCharacterStats.GetMaxMana(session.Character);
 
-        session.Character.TotalDeaths++;
-
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<GameDbContext>();
 

@@ -114,6 +114,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         if (dungeonChar != null)
         {
             dungeonChar.Gold += gold;
+            session.Character.Gold += gold;
         }
 
         // One save commits all item changes and the gold together.

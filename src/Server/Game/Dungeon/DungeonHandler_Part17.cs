@@ -90,6 +90,7 @@ public sealed partial class DungeonHandler
             if (character != null)
             {
                 character.Gold += chest.Gold;
+                session.Character.Gold += chest.Gold;
                 var dc = await db.DeathChests.FindAsync([chest.DatabaseId], ct);
                 if (dc != null) dc.GoldAmount = 0;
                 chest.Gold = 0;

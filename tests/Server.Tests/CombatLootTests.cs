@@ -1,0 +1,194 @@
+using System.Text.Json;
+using Xunit;
+
+namespace Server.Tests;
+
+/// <summary>Movement, attack, mob and player death, loot containers, chat and Redis broadcasts
+/// through the real server.</summary>
+[Collection("server")]
+public class CombatLootTests
+{
+    private readonly ServerFixture _f;
+    public CombatLootTests(ServerFixture f) => _f = f;
+
+    /// <summary>A dungeon joined by a client: its map (walkable cells) and the client's character.</summary>
+    private sealed record Run(GameClient C, ulong CharId, string Name, JsonElement Enter, bool[,] Walk);
+
+    /// <summary>One tile sheet with a floor and a wall tile, as the admin panel makes them, so the
+    /// generator lays out tiles and spawns mobs on a fresh database.</summary>
+    private async Task<int> WallTileAsync()
+    {
+        if (await _f.ScalarAsync("SELECT Id FROM tile_definitions WHERE Name='h2b-wall'") is { } id) return Convert.ToInt32(id);
+        await _f.ExecuteAsync("INSERT INTO tilemap_sheets (Name,CdnPath,SheetWidth,SheetHeight,TileWidth,TileHeight,IsEnabled,CreatedAt,UpdatedAt) VALUES ('h2b','t.png',64,32,32,32,1,NOW(),NOW())");
+        const string tile = "INSERT INTO tile_definitions (TileMapSheetId,FrameIndex,Name,Type,IsWalkable,BlocksProjectiles,BlocksLineOfSight,RenderLayer,IsEnabled,SocketN,SocketE,SocketS,SocketW) SELECT Id,@f,@n,@t,@w,0,0,0,1,0,0,0,0 FROM tilemap_sheets WHERE Name='h2b'";
+        await _f.ExecuteAsync(tile, ("@f", 0), ("@n", "h2b-floor"), ("@t", 0), ("@w", true));
+        await _f.ExecuteAsync(tile, ("@f", 1), ("@n", "h2b-wall"), ("@t", 1), ("@w", false));
+        return Convert.ToInt32(await _f.ScalarAsync("SELECT Id FROM tile_definitions WHERE Name='h2b-wall'"));
+    }
+
+    /// <summary>Registers, logs in and writes the character row before the first game message.</summary>
+    private async Task<(GameClient c, ulong charId, string name)> PlayerAsync(int str = 20, int end = 20, int health = 250, long gold = 0, int bagItems = 0)
+    {
+        var c = await GameClient.ConnectAsync(_f);
+        var (_, acct) = await c.RegisterAndLoginAsync();
+        var name = "H" + acct;
+        await _f.ExecuteAsync(@"INSERT INTO dungeon_characters (AccountId,Name,CreatedAt,LastPlayedAt,Level,Experience,UnspentStatPoints,Strength,Intelligence,Wisdom,Endurance,Dexterity,
+            CurrentHealth,CurrentMana,ResistancesJson,TotalKills,TotalDeaths,PlayersKilled,DungeonsCompleted,BossesKilled,Gold,IsDeleted)
+            VALUES (@a,@n,NOW(),NOW(),1,0,0,@s,1,1,@e,1,@h,20,'{}',0,0,0,0,0,@g,0)", ("@a", acct), ("@n", name), ("@s", str), ("@e", end), ("@h", health), ("@g", gold));
+        var id = Convert.ToUInt64(await _f.ScalarAsync("SELECT Id FROM dungeon_characters WHERE AccountId=@a", ("@a", acct)));
+        for (int i = 0; i < bagItems; i++)
+            await _f.ExecuteAsync("INSERT INTO dungeon_character_items (CharacterId,ItemDefinitionId,SlotIndex,IsEquipped,Quantity,AcquiredAt) VALUES (@c,21,@s,0,1,NOW())", ("@c", id), ("@s", i));
+        return (c, id, name);
+    }
+
+    private async Task<Run> EnterAsync(int tier = 1, int str = 20, int end = 20, int health = 250, long gold = 0, int bagItems = 0)
+    {
+        int wall = await WallTileAsync();
+        var (c, id, name) = await PlayerAsync(str, end, health, gold, bagItems);
+        var e = await c.RequestAsync(300, new { tier }, 301, 60000);
+        Assert.True(e.GetProperty("ok").GetBoolean(), e.ToString());
+        int w = e.GetProperty("width").GetInt32(), h = e.GetProperty("height").GetInt32(), k = 0;
+        var walk = new bool[w, h];
+        foreach (var run in e.GetProperty("tilesRLE").GetString()!.Split(';'))
+        {
+            var p = run.Split(',');
+            for (int n = int.Parse(p[1]); n > 0; n--, k++) walk[k % w, k / w] = p[0] != "0" && int.Parse(p[0]) != wall;
+        }
+        return new Run(c, id, name, e, walk);
+    }
+
+    private static JsonElement Me(JsonElement state, Run r) =>
+        state.GetProperty("players").EnumerateArray().First(p => p.GetProperty("id").GetUInt64() == r.CharId);
+
+    /// <summary>First step of a shortest walk over the map's cells from (x,y) to a cell next to the goal.</summary>
+    private static (int x, int y)? NextStep(bool[,] walk, int x, int y, int gx, int gy)
+    {
+        int w = walk.GetLength(0), h = walk.GetLength(1);
+        var prev = new (int, int)?[w, h];
+        var q = new Queue<(int x, int y)>();
+        q.Enqueue((x, y)); prev[x, y] = (x, y);
+        while (q.Count > 0)
+        {
+            var (cx, cy) = q.Dequeue();
+            if (Math.Abs(cx - gx) + Math.Abs(cy - gy) <= 1)
+            {
+                while (prev[cx, cy] is var (px, py) && (px, py) != (x, y)) (cx, cy) = (px, py);
+                return (cx, cy);
+            }
+            foreach (var (nx, ny) in new[] { (cx + 1, cy), (cx - 1, cy), (cx, cy + 1), (cx, cy - 1) })
+                if (nx >= 0 && ny >= 0 && nx < w && ny < h && walk[nx, ny] && prev[nx, ny] == null) { prev[nx, ny] = (cx, cy); q.Enqueue((nx, ny)); }
+        }
+        return null;
+    }
+
+    /// <summary>Walks to the nearest living mob (input 400) and, if attack is set, attacks it (input
+    /// 406) until a 401 reports a mob killed by this player, or until message stopOp arrives.
+    /// Returns that death event (or the stopOp payload) and the other messages seen.</summary>
+    private static async Task<(JsonElement ev, List<(int op, JsonElement p)> other)> FightAsync(Run r, bool attack = true, int stopOp = -1)
+    {
+        var other = new List<(int, JsonElement)>();
+        var end = DateTime.UtcNow.AddSeconds(40);
+        while (DateTime.UtcNow < end)
+        {
+            var (op, s) = await r.C.ReceiveAsync();
+            if (op == stopOp) return (s, other);
+            if (op != 401) { other.Add((op, s)); continue; }
+            if (!s.TryGetProperty("players", out _)) continue;
+            foreach (var d in s.GetProperty("events").GetProperty("deaths").EnumerateArray())
+                if (d.GetProperty("entityType").GetString() == "mob" && d.GetProperty("killerId").GetUInt64() == r.CharId) return (d, other);
+            var me = Me(s, r);
+            float x = me.GetProperty("x").GetSingle(), y = me.GetProperty("y").GetSingle();
+            var mob = s.GetProperty("mobs").EnumerateArray().OrderBy(m => Math.Abs(m.GetProperty("x").GetSingle() - x) + Math.Abs(m.GetProperty("y").GetSingle() - y)).First();
+            float mx = mob.GetProperty("x").GetSingle(), my = mob.GetProperty("y").GetSingle();
+            if (MathF.Sqrt((mx - x) * (mx - x) + (my - y) * (my - y)) < 50)
+            {
+                await r.C.SendAsync(400, new { dx = 0, dy = 0, aimAngle = 0 });
+                if (attack) await r.C.SendAsync(406, new { aimAngle = MathF.Atan2(my - y, mx - x) });
+                continue;
+            }
+            var step = NextStep(r.Walk, (int)(x / 32), (int)(y / 32), (int)(mx / 32), (int)(my / 32));
+            float tx = step is { } t ? t.x * 32 + 16 : mx, ty = step is { } u ? u.y * 32 + 16 : my;
+            float len = MathF.Max(1, MathF.Sqrt((tx - x) * (tx - x) + (ty - y) * (ty - y)));
+            await r.C.SendAsync(400, new { dx = (tx - x) / len, dy = (ty - y) / len, aimAngle = 0 });
+        }
+        throw new TimeoutException("no mob killed / no message " + stopOp);
+    }
+
+    private static async Task<JsonElement> NextAsync(GameClient c, List<(int op, JsonElement p)> seen, int op, int timeoutMs = 15000)
+    {
+        var i = seen.FindIndex(m => m.op == op);
+        if (i < 0) return await c.WaitForAsync(op, timeoutMs);
+        var p = seen[i].p; seen.RemoveAt(i); return p;
+    }
+
+    [Fact]
+    public async Task MoveInputChangesPositionInStateUpdates()
+    {
+        var r = await EnterAsync(tier: 3);
+        await using var cl = r.C;
+        Assert.True(r.Enter.GetProperty("mobs").GetArrayLength() > 0, "no mobs in 301");
+        var s0 = await r.C.WaitForAsync(401, 10000, s => s.TryGetProperty("players", out _));
+        float x0 = Me(s0, r).GetProperty("x").GetSingle();
+        await r.C.SendAsync(400, new { dx = 1, dy = 0, aimAngle = 0 });
+        await r.C.WaitForAsync(401, 10000, s => s.TryGetProperty("players", out _) && Me(s, r).GetProperty("x").GetSingle() > x0 + 5);
+    }
+
+    [Fact]
+    public async Task KillingAMobPutsLootInInventoryAndSavesXpAndKills()
+    {
+        var r = await EnterAsync();
+        await using var cl = r.C;
+        var (death, seen) = await FightAsync(r);
+        Assert.True(death.GetProperty("xp").GetInt32() > 0);
+        var popup = await NextAsync(r.C, seen, 430);
+        var first = popup.GetProperty("items")[0];
+        Assert.True(Convert.ToInt64(await _f.ScalarAsync("SELECT COUNT(*) FROM dungeon_character_items WHERE CharacterId=@c AND ItemDefinitionId=@i",
+            ("@c", r.CharId), ("@i", first.GetProperty("id").GetInt32()))) > 0);
+        var hub = await r.C.RequestAsync(302, new { }, 200);
+        Assert.True(hub.GetProperty("character").GetProperty("xp").GetInt64() > 0);
+        Assert.Equal(1, Convert.ToInt32(await _f.ScalarAsync("SELECT TotalKills FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
+    }
+
+    [Fact]
+    public async Task OverflowLootChestOpensClosesAndItsItemsAreTaken()
+    {
+        var r = await EnterAsync(bagItems: 30);
+        await using var cl = r.C;
+        var (_, seen) = await FightAsync(r);
+        var appeared = await NextAsync(r.C, seen, 441);
+        int chestId = appeared.GetProperty("chestId").GetInt32(), count = appeared.GetProperty("itemCount").GetInt32();
+        Assert.True(count > 0);
+        await r.C.SendPascalAsync(420, new { ChestId = chestId });
+        var open = await r.C.WaitForAsync(442);
+        Assert.Equal(100, open.GetProperty("items").GetArrayLength());
+        int firstDef = open.GetProperty("items")[0].GetProperty("definitionId").GetInt32();
+        await r.C.SendPascalAsync(426, new { ChestId = chestId });
+        await r.C.WaitForAsync(401, 5000, s => s.TryGetProperty("lootChests", out var lc) &&
+            lc.EnumerateArray().Any(c => c.GetProperty("id").GetInt32() == chestId && !c.GetProperty("isOpen").GetBoolean()));
+        // A full bag refuses the item; with ten slots free one item goes to the asked slot, then the rest.
+        await r.C.SendPascalAsync(422, new { ChestId = chestId, SlotIndex = 0, TargetSlotIndex = 29 });
+        Assert.Equal("Inventory full", (await r.C.WaitForAsync(999)).GetProperty("message").GetString());
+        await _f.ExecuteAsync("DELETE FROM dungeon_character_items WHERE CharacterId=@c AND SlotIndex>=20", ("@c", r.CharId));
+        await r.C.SendPascalAsync(422, new { ChestId = chestId, SlotIndex = 0, TargetSlotIndex = 29 });
+        await r.C.WaitForAsync(501);
+        await r.C.SendPascalAsync(424, new { ChestId = chestId });
+        Assert.Equal(chestId, (await r.C.WaitForAsync(443)).GetProperty("lootChestId").GetInt32());
+        Assert.Equal(firstDef, Convert.ToInt32(await _f.ScalarAsync("SELECT ItemDefinitionId FROM dungeon_character_items WHERE CharacterId=@c AND SlotIndex=29", ("@c", r.CharId))));
+        Assert.Equal(20 + count, Convert.ToInt32(await _f.ScalarAsync("SELECT COUNT(*) FROM dungeon_character_items WHERE CharacterId=@c", ("@c", r.CharId))));
+    }
+
+    [Fact]
+    public async Task PlayerDeathLosesBagItemsAndATenthOfGoldAndCountsOneDeath()
+    {
+        var r = await EnterAsync(str: 1, end: 1, health: 1, gold: 100, bagItems: 2);
+        await using var cl = r.C;
+        var (lost, seen) = await FightAsync(r, attack: false, stopOp: 440);
+        Assert.Equal(2, lost.GetProperty("items").GetArrayLength());
+        Assert.Equal(10, lost.GetProperty("gold").GetInt64());
+        await NextAsync(r.C, seen, 200);
+        await Task.Delay(1000);
+        Assert.Equal(0L, Convert.ToInt64(await _f.ScalarAsync("SELECT COUNT(*) FROM dungeon_character_items WHERE CharacterId=@c", ("@c", r.CharId))));
+        Assert.Equal(90L, Convert.ToInt64(await _f.ScalarAsync("SELECT Gold FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
+        Assert.Equal(1, Convert.ToInt32(await _f.ScalarAsync("SELECT TotalDeaths FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
+    }
+}
