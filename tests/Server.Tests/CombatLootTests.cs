@@ -124,7 +124,7 @@ public class CombatLootTests
     [Fact]
     public async Task MoveInputChangesPositionInStateUpdates()
     {
-        var r = await EnterAsync(tier: 3);
+        var r = await EnterAsync();
         await using var cl = r.C;
         Assert.True(r.Enter.GetProperty("mobs").GetArrayLength() > 0, "no mobs in 301");
         var s0 = await r.C.WaitForAsync(401, 10000, s => s.TryGetProperty("players", out _));
@@ -190,5 +190,42 @@ public class CombatLootTests
         Assert.Equal(0L, Convert.ToInt64(await _f.ScalarAsync("SELECT COUNT(*) FROM dungeon_character_items WHERE CharacterId=@c", ("@c", r.CharId))));
         Assert.Equal(90L, Convert.ToInt64(await _f.ScalarAsync("SELECT Gold FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
         Assert.Equal(1, Convert.ToInt32(await _f.ScalarAsync("SELECT TotalDeaths FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
+    }
+
+    [Fact]
+    public async Task ChatReachesHubPlayersAndThePlayersOfTheSameDungeon()
+    {
+        await WallTileAsync();
+        var (a, _, aName) = await PlayerAsync();
+        var (b, _, bName) = await PlayerAsync();
+        await using var ca = a; await using var cb = b;
+        await a.RequestAsync(200, new { }, 200);
+        await b.RequestAsync(200, new { }, 200);
+        var text = "hub " + Guid.NewGuid();
+        await a.SendPascalAsync(260, new { Message = "  " + text + "  " });
+        var hub = await b.WaitForAsync(261, 10000, m => m.GetProperty("message").GetString() == text);
+        Assert.Equal(aName, hub.GetProperty("sender").GetString());
+        var enter = await a.RequestAsync(300, new { tier = 1 }, 301, 60000);
+        var join = await b.RequestAsync(314, new { dungeonId = enter.GetProperty("dungeonId").GetString() }, 301, 60000);
+        Assert.True(join.GetProperty("ok").GetBoolean(), join.ToString());
+        text = "dungeon " + Guid.NewGuid();
+        await b.SendPascalAsync(260, new { Message = text });
+        var msg = await a.WaitForAsync(261, 10000, m => m.GetProperty("message").GetString() == text);
+        Assert.Equal(bName, msg.GetProperty("sender").GetString());
+        Assert.Equal("normal", msg.GetProperty("type").GetString());
+    }
+
+    [Fact]
+    public async Task RedisBroadcastReachesConnectedPlayersAfterAnAssetRefreshCommand()
+    {
+        var (c, _, _) = await PlayerAsync();
+        await using var cl = c;
+        await c.RequestAsync(200, new { }, 200);
+        var redis = await _f.RedisAsync();
+        var text = "maintenance " + Guid.NewGuid();
+        await redis.PublishAsync(StackExchange.Redis.RedisChannel.Literal("server:command"), JsonSerializer.Serialize(new { command = "refresh_assets", timestamp = 1 }));
+        await redis.PublishAsync(StackExchange.Redis.RedisChannel.Literal("server:broadcast"), JsonSerializer.Serialize(new { type = "warning", message = text, duration = 5, timestamp = 1 }));
+        var b = await c.WaitForAsync(600, 10000, m => m.GetProperty("message").GetString() == text);
+        Assert.Equal("warning", b.GetProperty("type").GetString());
     }
 }
