@@ -189,6 +189,8 @@ public class CombatLootTests
         await Task.Delay(1000);
         Assert.Equal(0L, Convert.ToInt64(await _f.ScalarAsync("SELECT COUNT(*) FROM dungeon_character_items WHERE CharacterId=@c", ("@c", r.CharId))));
         Assert.Equal(90L, Convert.ToInt64(await _f.ScalarAsync("SELECT Gold FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
+        // The cached character, which later saves write back whole, holds the same gold.
+        Assert.Equal(90L, (await r.C.RequestAsync(200, new { }, 200)).GetProperty("character").GetProperty("gold").GetInt64());
         Assert.Equal(1, Convert.ToInt32(await _f.ScalarAsync("SELECT TotalDeaths FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
     }
 
