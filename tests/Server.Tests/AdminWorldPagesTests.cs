@@ -206,7 +206,7 @@ public class AdminWorldPagesTests
         await using var game = await GameClient.ConnectAsync(_f);
         await game.RegisterAndLoginAsync();
         await game.RequestAsync(200, new { }, 200);
-        var enter = await game.RequestAsync(300, new { tier = 1 }, 301, 30000);
+        var enter = await game.RequestAsync(312, new { tier = 1 }, 301, 30000); // create: quick-join could land in an older dungeon
         Assert.True(enter.GetProperty("ok").GetBoolean(), enter.ToString());
         Assert.Contains(enter.GetProperty("tileSheets").EnumerateArray(), s => s.GetProperty("id").GetInt32() == sheet && s.GetProperty("path").GetString() == $"textures/tilemaps/gen{u}.png");
     }
