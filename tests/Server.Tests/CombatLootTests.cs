@@ -14,16 +14,12 @@ public class CombatLootTests
     /// <summary>A dungeon joined by a client: its map (walkable cells) and the client's character.</summary>
     private sealed record Run(GameClient C, ulong CharId, string Name, JsonElement Enter, bool[,] Walk);
 
-    /// <summary>One tile sheet with a floor and a wall tile, as the admin panel makes them, so the
-    /// generator lays out tiles and spawns mobs on a fresh database.</summary>
-    private async Task<int> WallTileAsync()
+    /// <summary>The ids of the tile definitions that can't be walked on (the seed's wall tile and any
+    /// that other tests authored).</summary>
+    private async Task<HashSet<int>> WallTilesAsync()
     {
-        if (await _f.ScalarAsync("SELECT Id FROM tile_definitions WHERE Name='h2b-wall'") is { } id) return Convert.ToInt32(id);
-        await _f.ExecuteAsync("INSERT INTO tilemap_sheets (Name,CdnPath,SheetWidth,SheetHeight,TileWidth,TileHeight,IsEnabled,CreatedAt,UpdatedAt) VALUES ('h2b','t.png',64,32,32,32,1,NOW(),NOW())");
-        const string tile = "INSERT INTO tile_definitions (TileMapSheetId,FrameIndex,Name,Type,IsWalkable,BlocksProjectiles,BlocksLineOfSight,RenderLayer,IsEnabled,SocketN,SocketE,SocketS,SocketW) SELECT Id,@f,@n,@t,@w,0,0,0,1,0,0,0,0 FROM tilemap_sheets WHERE Name='h2b'";
-        await _f.ExecuteAsync(tile, ("@f", 0), ("@n", "h2b-floor"), ("@t", 0), ("@w", true));
-        await _f.ExecuteAsync(tile, ("@f", 1), ("@n", "h2b-wall"), ("@t", 1), ("@w", false));
-        return Convert.ToInt32(await _f.ScalarAsync("SELECT Id FROM tile_definitions WHERE Name='h2b-wall'"));
+        var ids = await _f.ScalarAsync("SELECT GROUP_CONCAT(Id) FROM tile_definitions WHERE IsWalkable=0");
+        return ids is string list ? list.Split(',').Select(int.Parse).ToHashSet() : new();
     }
 
     /// <summary>Registers, logs in and writes the character row before the first game message.</summary>
@@ -43,7 +39,7 @@ public class CombatLootTests
 
     private async Task<Run> EnterAsync(int tier = 1, int str = 20, int end = 20, int health = 250, long gold = 0, int bagItems = 0)
     {
-        int wall = await WallTileAsync();
+        var walls = await WallTilesAsync();
         var (c, id, name) = await PlayerAsync(str, end, health, gold, bagItems);
         var e = await c.RequestAsync(300, new { tier }, 301, 60000);
         Assert.True(e.GetProperty("ok").GetBoolean(), e.ToString());
@@ -52,7 +48,7 @@ public class CombatLootTests
         foreach (var run in e.GetProperty("tilesRLE").GetString()!.Split(';'))
         {
             var p = run.Split(',');
-            for (int n = int.Parse(p[1]); n > 0; n--, k++) walk[k % w, k / w] = p[0] != "0" && int.Parse(p[0]) != wall;
+            for (int n = int.Parse(p[1]); n > 0; n--, k++) walk[k % w, k / w] = p[0] != "0" && !walls.Contains(int.Parse(p[0]));
         }
         return new Run(c, id, name, e, walk);
     }
@@ -197,7 +193,6 @@ public class CombatLootTests
     [Fact]
     public async Task ChatReachesHubPlayersAndThePlayersOfTheSameDungeon()
     {
-        await WallTileAsync();
         var (a, _, aName) = await PlayerAsync();
         var (b, _, bName) = await PlayerAsync();
         await using var ca = a; await using var cb = b;
