@@ -80,7 +80,7 @@ public class CombatLootTests
     /// <summary>Walks to the nearest living mob (input 400) and, if attack is set, attacks it (input
     /// 406) until a 401 reports a mob killed by this player, or until message stopOp arrives.
     /// Returns that death event (or the stopOp payload) and the other messages seen.</summary>
-    private static async Task<(JsonElement ev, List<(int op, JsonElement p)> other)> FightAsync(Run r, bool attack = true, int stopOp = -1)
+    private static async Task<(JsonElement ev, List<(int op, JsonElement p)> other)> FightAsync(Run r, bool attack = true, int stopOp = -1, Func<JsonElement, bool>? until = null)
     {
         var other = new List<(int, JsonElement)>();
         var end = DateTime.UtcNow.AddSeconds(40);
@@ -90,6 +90,7 @@ public class CombatLootTests
             if (op == stopOp) return (s, other);
             if (op != 401) { other.Add((op, s)); continue; }
             if (!s.TryGetProperty("players", out _)) continue;
+            if (until?.Invoke(s) == true) return (s, other);
             foreach (var d in s.GetProperty("events").GetProperty("deaths").EnumerateArray())
                 if (d.GetProperty("entityType").GetString() == "mob" && d.GetProperty("killerId").GetUInt64() == r.CharId) return (d, other);
             var me = Me(s, r);
@@ -188,6 +189,32 @@ public class CombatLootTests
         // The cached character, which later saves write back whole, holds the same gold.
         Assert.Equal(90L, (await r.C.RequestAsync(200, new { }, 200)).GetProperty("character").GetProperty("gold").GetInt64());
         Assert.Equal(1, Convert.ToInt32(await _f.ScalarAsync("SELECT TotalDeaths FROM dungeon_characters WHERE Id=@c", ("@c", r.CharId))));
+    }
+
+    [Fact]
+    public async Task MobsUseTheAbilitiesAssignedToThem()
+    {
+        var ability = Convert.ToInt32(await _f.ScalarAsync(@"INSERT INTO dungeon_mob_abilities (Name,Description,`Key`,AbilityType,Targeting,BaseDamage,DamagePerTier,DamageTypeKey,
+            `Range`,AoeRadius,ConeAngle,Cooldown,CastTime,AnimationDuration,AnimationKey,ProjectileSpeed,SummonCount,StatModifier,EffectDuration,DotDamagePerTick,DotTickInterval,
+            SpeedModifier,DisplacementDistance,Priority,ManaCost,IsEnabled,CreatedAt,UpdatedAt)
+            VALUES ('Crush','','crush',0,0,5000,1,'physical',0,0,0,1,0,0.5,'attack',300,1,1,3,5,1,0.5,100,10,0,1,NOW(),NOW()); SELECT LAST_INSERT_ID()"));
+        await _f.ExecuteAsync("INSERT INTO dungeon_mob_ability_assignments (MobDefinitionId,AbilityDefinitionId,Phase,IsEnabled) SELECT Id,@a,0,1 FROM dungeon_mob_definitions", ("@a", ability));
+        using var admin = await AdminClient.LoginAsync(_f);
+        async Task RefreshMobsAsync() => Assert.True((await admin.PostFormAsync("/admin/api?handler=RefreshCache&type=mobs", new Dictionary<string, string>(), "/admin/broadcast")).IsSuccessStatusCode);
+        try
+        {
+            await RefreshMobsAsync();
+            var r = await EnterAsync(tier: 9, end: 1000, health: 10050); // survives a hit: 5000 less 500 for endurance
+            await using var c = r.C;
+            // The basic attack does tens of damage; the assigned ability thousands.
+            await FightAsync(r, attack: false, until: s => s.GetProperty("events").GetProperty("damage").EnumerateArray()
+                .Any(d => d.GetProperty("sourceType").GetString() == "mob" && d.GetProperty("damage").GetSingle() >= 1000));
+        }
+        finally
+        {
+            await _f.ExecuteAsync("DELETE FROM dungeon_mob_ability_assignments WHERE AbilityDefinitionId=@a", ("@a", ability));
+            await RefreshMobsAsync();
+        }
     }
 
     [Fact]

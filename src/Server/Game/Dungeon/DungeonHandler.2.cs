@@ -115,7 +115,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
                 }
             }
 
-            var simulation = new DungeonSimulation(layout, tier, _mobDefinitions, bracketMin, null, _mobSpriteConfigs);
+            var simulation = new DungeonSimulation(layout, tier, _mobDefinitions, bracketMin, _mobAbilityDefinitions, _mobSpriteConfigs);
             instance = new DungeonInstance
             {
                 Id = dungeonId,

@@ -116,7 +116,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
 
         // Mob levels come from bracketMin rather than the creator's level, so every member of a
         // bracket faces the same mobs.
-        var simulation = new DungeonSimulation(layout, tier, _mobDefinitions, bracketMin, mobSpriteConfigs: _mobSpriteConfigs);
+        var simulation = new DungeonSimulation(layout, tier, _mobDefinitions, bracketMin, _mobAbilityDefinitions, _mobSpriteConfigs);
 
         var instance = new DungeonInstance
         {
@@ -429,7 +429,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
 
             // Create simulation and respawn all mobs (fresh wave)
             // Pass mobSpriteConfigs to ensure sprite configs are applied on restore
-            var simulation = new DungeonSimulation(layout, persisted.Tier, _mobDefinitions, persisted.LevelBracketMin, mobSpriteConfigs: _mobSpriteConfigs);
+            var simulation = new DungeonSimulation(layout, persisted.Tier, _mobDefinitions, persisted.LevelBracketMin, _mobAbilityDefinitions, _mobSpriteConfigs);
 
             // The saved mob states are not applied, and the log only records whether any were
             // stored: 0 or "saved".
@@ -512,7 +512,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         var layout = instance.Simulation.Layout;
 
         // Create fresh simulation's mobs
-        var tempSimulation = new DungeonSimulation(layout, instance.Tier, _mobDefinitions, instance.LevelBracketMin, mobSpriteConfigs: _mobSpriteConfigs);
+        var tempSimulation = new DungeonSimulation(layout, instance.Tier, _mobDefinitions, instance.LevelBracketMin, _mobAbilityDefinitions, _mobSpriteConfigs);
 
         // Merge: add new mobs unless preserved has same ID, then preserved takes priority
         instance.Simulation.Mobs.Clear();

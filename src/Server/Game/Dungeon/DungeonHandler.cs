@@ -43,6 +43,7 @@ namespace Server.Game.Dungeon
         /// </summary>
         private Dictionary<int, DungeonMobDefinition> _mobDefinitions = new();
         private Dictionary<int, string> _mobSpriteConfigs = new();
+        private Dictionary<int, MobAbilityDefinition> _mobAbilityDefinitions = new();
         private const int STASH_SLOTS = 50;
         private bool _initialized = false;
         private long _currentTick = 0;
@@ -208,6 +209,7 @@ namespace Server.Game.Dungeon
             using var scope = _scopeFactory.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<GameDbContext>();
             var mobs = await db.Set<DungeonMobDefinition>()
+                .Include(m => m.AbilityAssignments)
                 .Where(m => m.IsEnabled)
                 .ToListAsync();
             if (mobs.Count == 0)
@@ -217,6 +219,7 @@ namespace Server.Game.Dungeon
             // ToDictionary throws if two rows share an Id, and in that case neither cache is
             // replaced.
             _mobDefinitions = mobs.ToDictionary(m => m.Id);
+            _mobAbilityDefinitions = await db.MobAbilityDefinitions.Where(a => a.IsEnabled).ToDictionaryAsync(a => a.Id);
             
             // Build sprite configs from animation assignments
             var spriteConfigBuilder = new MobSpriteConfigBuilder(db);
