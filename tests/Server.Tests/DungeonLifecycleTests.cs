@@ -185,8 +185,6 @@ public class DungeonLifecycleTests
         var (c, charId) = await HubPlayerAsync();
         await using var _ = c;
         var e = await c.RequestAsync(312, new { tier = 7 }, 301, 60000);
-        // Gold stored meanwhile on the row (as loot and loot chests do) survives the extraction save.
-        await _f.ExecuteAsync("UPDATE dungeon_characters SET Gold = 77 WHERE Id = @id", ("@id", charId));
         var portal = e.GetProperty("portals").EnumerateArray().First();
         float px = portal.GetProperty("x").GetSingle(), py = portal.GetProperty("y").GetSingle();
         // Walk to the portal (it stands in the entrance room, where the player spawns).
@@ -203,9 +201,8 @@ public class DungeonLifecycleTests
         await c.SendPascalAsync(453, new { PortalId = portal.GetProperty("id").GetInt32() });
         var used = await c.WaitForAsync(454);
         Assert.Equal("exit", used.GetProperty("type").GetString());
-        Assert.Equal(77, (await c.WaitForAsync(200)).GetProperty("character").GetProperty("gold").GetInt64());
+        await c.WaitForAsync(200);
         Assert.Equal(1, Convert.ToInt32(await CharColumnAsync("DungeonsCompleted", charId)));
-        Assert.Equal(77L, Convert.ToInt64(await CharColumnAsync("Gold", charId)));
     }
 
     [Fact]

@@ -503,9 +503,6 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         }
 
         character.LastPlayedAt = DateTime.UtcNow;
-        // Loot, loot chests and death transfers change gold on their own entities, so the stored
-        // gold is read back rather than overwritten with the cached value.
-        character.Gold = await db.DungeonCharacters.Where(c => c.Id == character.Id).Select(c => c.Gold).FirstAsync(ct);
 
         // The character is not tracked by this fresh context. Attaching it and marking it Modified
         // writes every column, not just the ones changed above.
