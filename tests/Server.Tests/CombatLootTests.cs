@@ -229,7 +229,7 @@ public class CombatLootTests
         await a.SendPascalAsync(260, new { Message = "  " + text + "  " });
         var hub = await b.WaitForAsync(261, 10000, m => m.GetProperty("message").GetString() == text);
         Assert.Equal(aName, hub.GetProperty("sender").GetString());
-        var enter = await a.RequestAsync(300, new { tier = 1 }, 301, 60000);
+        var enter = await a.RequestAsync(312, new { tier = 1 }, 301, 60000); // create: quick-join may land where a boss was killed, which 314 refuses
         var join = await b.RequestAsync(314, new { dungeonId = enter.GetProperty("dungeonId").GetString() }, 301, 60000);
         Assert.True(join.GetProperty("ok").GetBoolean(), join.ToString());
         text = "dungeon " + Guid.NewGuid();

@@ -172,9 +172,7 @@ public class ConnectionTests
         var clients = new List<GameClient>();
         try
         {
-            await f2.StartAsync(); // no Redis flush: it shares this collection's Redis database
-            // Account ids far from the main server's, as both write online:acct:{id} to the same Redis.
-            await f2.ExecuteAsync("ALTER TABLE accounts AUTO_INCREMENT = 1000000");
+            await f2.InitializeAsync(); // empties its own Redis database, where a stopped run may have left keys
             var idle = await GameClient.ConnectAsync(f2);
             clients.Add(idle);
             var (token, id) = await idle.RegisterAndLoginAsync();
