@@ -39,7 +39,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public string ConnectionString(string? database = null) =>
         $"Server={DbHost};Port={DbPort};User ID={DbUser};Password={DbPassword};Database={database ?? DbName}";
 
-    public string Log => _log.ToString();
+    public string Log { get { lock (_log) return _log.ToString(); } }
 
     public static int FreePort()
     {
