@@ -122,6 +122,13 @@ namespace Server.Game.Dungeon
                 if (victimSession == null)
                     return;
 
+                // Taken from the cached character before the first await: the death handling saves
+                // that character whole, and may do so before this method resumes.
+                long goldToTransfer = (long)(victimSession.Character.Gold * 0.1);
+                victimSession.Character.Gold -= goldToTransfer;
+                // The gold share above truncates toward zero: 1,234 gold gives 123, and any amount
+                // below 10 gives 0.
+
                 // A fresh scope gives this operation its own GameDbContext, disposed when the
                 // method ends.
                 using var scope = _scopeFactory.CreateScope();
@@ -138,9 +145,6 @@ namespace Server.Game.Dungeon
                     return;
                 
                 // Calculate loot to transfer (10% of gold, all bag items)
-                long goldToTransfer = (long)(victim.Gold * 0.1);
-                // The gold share above truncates toward zero: 1,234 gold gives 123, and any amount
-                // below 10 gives 0.
                 var lootItems = victimInventory.Select(i => new CarriedLootItem
                 {
                     ItemDefinitionId = i.ItemDefinitionId,
@@ -161,8 +165,7 @@ namespace Server.Game.Dungeon
                 gameDb.Set<DungeonCharacterItem>().RemoveRange(victimInventory);
                 
                 // Take 10% gold from victim
-                victim.Gold -= goldToTransfer;
-                victimSession.Character.Gold -= goldToTransfer;
+                victim.Gold = victimSession.Character.Gold;
                 
                 // The victim's losses are committed before the killer is resolved below. If the
                 // killer mob or killer session is not found, those items and gold go to nobody.
