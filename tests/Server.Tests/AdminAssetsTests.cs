@@ -105,6 +105,8 @@ public class AdminAssetsTests
         Assert.Equal(hash, asset.GetProperty("fileHash").GetString());
         Assert.Equal(data.Length, asset.GetProperty("fileSize").GetInt64());
         Assert.Equal(key, asset.GetProperty("cdnPath").GetString());
+        using var http = new HttpClient();
+        Assert.Equal(data, await http.GetByteArrayAsync(manifest.GetProperty("cdnBaseUrl").GetString() + key));
     }
 
     [Fact]

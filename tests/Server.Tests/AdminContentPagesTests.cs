@@ -114,8 +114,9 @@ public class AdminContentPagesTests
         using var a = await AdminClient.LoginAsync(_f);
         Assert.Contains("Create Ability", await a.GetStringAsync("/admin/abilities/edit"));
         var key = "slam_" + Guid.NewGuid().ToString("N")[..8];
-        var fields = F("Ability.Name", "Slam", "Ability.Key", key, "Ability.MinTargetsInRange", 2, "Ability.HpThresholdBelow", 0.5, "action", "save");
+        var fields = F("Ability.Name", "Slam", "Ability.Key", key, "Ability.Description", "", "Ability.MinTargetsInRange", 2, "Ability.HpThresholdBelow", 0.5, "action", "save");
         var id = Id(await a.PostFormAsync("/admin/abilities/edit", fields));
+        Assert.Equal("", await Q("SELECT Description FROM dungeon_mob_abilities WHERE Id=@id", id));
         var saved = await a.PostFormAsync("/admin/abilities/edit", [.. fields, new("Ability.Id", id.ToString()), new("Ability.BaseDamage", "42")]);
         Assert.Contains("Ability updated", await saved.Content.ReadAsStringAsync());
         Assert.Equal(42, Convert.ToInt32(await Q("SELECT BaseDamage FROM dungeon_mob_abilities WHERE Id=@id", id)));

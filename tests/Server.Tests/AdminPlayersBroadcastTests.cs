@@ -75,6 +75,17 @@ public class AdminPlayersBroadcastTests
     }
 
     [Fact]
+    public async Task BanMessageIsInThePageItsPostReturnsOnly()
+    {
+        using var admin = await AdminClient.LoginAsync(_f);
+        var id = await RegisterAsync(NewName());
+        var page = $"/admin/players/edit?id={id}";
+        var res = await admin.PostFormAsync("/admin/players/edit?handler=Ban", Form("accountId", $"{id}", "banType", "temporary", "bannedUntil", ""), page);
+        Assert.Contains("<div class=\"msg msg-error\">Invalid ban parameters.</div>", await res.Content.ReadAsStringAsync());
+        Assert.DoesNotContain("Invalid ban parameters.", await admin.GetStringAsync(page));
+    }
+
+    [Fact]
     public async Task ResetPasswordLetsGameLoginWithNewPassword()
     {
         using var admin = await AdminClient.LoginAsync(_f);

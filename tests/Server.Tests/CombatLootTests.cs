@@ -240,7 +240,7 @@ public class CombatLootTests
     }
 
     [Fact]
-    public async Task RedisBroadcastReachesConnectedPlayersAfterAnAssetRefreshCommand()
+    public async Task AssetRefreshCommandSendsTheManifestAndRedisBroadcastReachesConnectedPlayers()
     {
         var (c, _, _) = await PlayerAsync();
         await using var cl = c;
@@ -248,6 +248,7 @@ public class CombatLootTests
         var redis = await _f.RedisAsync();
         var text = "maintenance " + Guid.NewGuid();
         await redis.PublishAsync(StackExchange.Redis.RedisChannel.Literal("server:command"), JsonSerializer.Serialize(new { command = "refresh_assets", timestamp = 1 }));
+        Assert.True((await c.WaitForAsync(321, 10000)).TryGetProperty("assets", out _));
         await redis.PublishAsync(StackExchange.Redis.RedisChannel.Literal("server:broadcast"), JsonSerializer.Serialize(new { type = "warning", message = text, duration = 5, timestamp = 1 }));
         var b = await c.WaitForAsync(600, 10000, m => m.GetProperty("message").GetString() == text);
         Assert.Equal("warning", b.GetProperty("type").GetString());

@@ -91,6 +91,21 @@ public class ConnectionTests
     }
 
     [Fact]
+    public async Task ForceReconnectCommandClosesConnectionsAndTheirSessionsEnd()
+    {
+        await using var c = await GameClient.ConnectAsync(_f);
+        var name = NewName();
+        var (_, id) = await c.RegisterAndLoginAsync(name);
+        await c.RequestAsync(200, new { }, 200);
+        var redis = await _f.RedisAsync();
+        await redis.PublishAsync(StackExchange.Redis.RedisChannel.Literal("server:command"), JsonSerializer.Serialize(new { command = "force_reconnect", timestamp = 1 }));
+        await Assert.ThrowsAnyAsync<IOException>(() => c.WaitForAsync(-1, 10000));
+        await Until(async () => !await redis.KeyExistsAsync($"online:acct:{id}"), "disconnect cleanup\n" + _f.Log);
+        await using var again = await GameClient.ConnectAsync(_f);
+        Assert.True((await again.RequestAsync(110, new { usernameOrEmail = name, password = "password123" }, 111)).GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
     public async Task ConcurrentRegistrationsAllSucceed()
     {
         var clients = await Task.WhenAll(Enumerable.Range(0, 6).Select(_ => GameClient.ConnectAsync(_f)));

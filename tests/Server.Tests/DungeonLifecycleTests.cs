@@ -65,10 +65,10 @@ public class DungeonLifecycleTests
     private Task<object?> CharColumnAsync(string column, ulong charId) =>
         _f.ScalarAsync($"SELECT {column} FROM dungeon_characters WHERE Id = @id", ("@id", charId));
 
-    private Task InsertPersistedAsync(Guid id, ulong creatorId, bool cleared) => _f.ExecuteAsync(
+    private Task InsertPersistedAsync(Guid id, ulong creatorId, bool cleared, int tier = 2, int seed = 4242) => _f.ExecuteAsync(
         "INSERT INTO dungeon_instances (Id, Tier, Seed, LevelBracketMin, LevelBracketMax, CreatorCharacterId, CreatorName, CreatorLevel, CreatedAt, LastActivity, PersistedAt, BossKilled, IsCleared, MobStateJson, ChestStateJson) " +
-        "VALUES (@id, 2, 4242, 1, 10, @c, 'Saved', 1, UTC_TIMESTAMP(), UTC_TIMESTAMP(), UTC_TIMESTAMP(), 0, @cl, '[]', '[]')",
-        ("@id", id.ToString()), ("@c", creatorId), ("@cl", cleared));
+        "VALUES (@id, @t, @s, 1, 10, @c, 'Saved', 1, UTC_TIMESTAMP(), UTC_TIMESTAMP(), UTC_TIMESTAMP(), 0, @cl, '[]', '[]')",
+        ("@id", id.ToString()), ("@t", tier), ("@s", seed), ("@c", creatorId), ("@cl", cleared));
 
     [Fact]
     public async Task HubStateCreatesCharacterOnFirstUse()
@@ -107,9 +107,7 @@ public class DungeonLifecycleTests
         Assert.True(e.GetProperty("width").GetInt32() > 0 && e.GetProperty("tilesRLE").GetString()!.Length > 0);
         Assert.Contains(e.GetProperty("players").EnumerateArray(), p => p.GetProperty("id").GetUInt64() == charId);
         Assert.NotEmpty(e.GetProperty("mobs").EnumerateArray());
-        // A fresh dungeon's exit portal is checked in ExitPortalExtractsToHub; quick-join may land in
-        // an emptied dungeon, whose respawn deactivates the exit portal.
-        Assert.All(e.GetProperty("portals").EnumerateArray(), p => Assert.Equal("exit", p.GetProperty("type").GetString()));
+        Assert.Contains(e.GetProperty("portals").EnumerateArray(), p => p.GetProperty("type").GetString() == "exit");
         var state = await c.WaitForAsync(401, 10000);
         Assert.Equal("active", state.GetProperty("phase").GetString());
         Assert.NotEmpty(state.GetProperty("mobs").EnumerateArray());
@@ -176,6 +174,7 @@ public class DungeonLifecycleTests
             Assert.Equal(o.GetProperty("name").GetString(), m.GetProperty("name").GetString());
             Assert.InRange(MathF.Abs(o.GetProperty("x").GetSingle() - m.GetProperty("x").GetSingle()) + MathF.Abs(o.GetProperty("y").GetSingle() - m.GetProperty("y").GetSingle()), 0, 64);
         }
+        Assert.Contains(joined.GetProperty("portals").EnumerateArray(), p => p.GetProperty("type").GetString() == "exit");
     }
 
     [Fact]
@@ -224,21 +223,27 @@ public class DungeonLifecycleTests
     }
 
     [Fact]
-    public async Task PersistedDungeonIsListedAndRestoredOnJoin()
+    public async Task PersistedDungeonIsListedAndRestoredOnJoinWithTheMapItWasCreatedWith()
     {
-        // The 5-minute idle persistence has no seam to shorten it; the row it writes is inserted here.
+        // The 5-minute idle persistence has no seam to shorten it; the row it writes is inserted here,
+        // with the seed and tier of a dungeon just created.
+        await EnsureTilesAsync(_f);
         var (a, aId) = await HubPlayerAsync();
         await using var _ = a;
+        var created = await a.RequestAsync(312, new { tier = 9 }, 301, 60000);
+        await a.RequestAsync(302, new { }, 200);
         var id = Guid.NewGuid();
-        await InsertPersistedAsync(id, aId, cleared: false);
+        await InsertPersistedAsync(id, aId, cleared: false, 9, created.GetProperty("seed").GetInt32());
         var listed = (await a.RequestAsync(310, new { }, 311)).GetProperty("persistedDungeons").EnumerateArray()
             .Single(d => d.GetProperty("id").GetString() == id.ToString());
         Assert.Equal("Saved", listed.GetProperty("creatorName").GetString());
         var joined = await a.RequestAsync(314, new { dungeonId = id.ToString() }, 301, 60000);
         Assert.True(joined.GetProperty("ok").GetBoolean(), joined.ToString());
         Assert.Equal(id.ToString(), Id(joined));
-        Assert.Equal(2, joined.GetProperty("tier").GetInt32());
-        Assert.Equal(4242, joined.GetProperty("seed").GetInt32());
+        Assert.Equal(9, joined.GetProperty("tier").GetInt32());
+        foreach (var map in new[] { "width", "height", "tilesRLE", "tileSheets", "visualTiles" })
+            Assert.Equal(created.GetProperty(map).ToString(), joined.GetProperty(map).ToString());
+        Assert.NotEqual(JsonValueKind.Null, joined.GetProperty("visualTiles").ValueKind);
         Assert.NotEmpty(joined.GetProperty("mobs").EnumerateArray());
         Assert.Equal(0L, Convert.ToInt64(await _f.ScalarAsync("SELECT COUNT(*) FROM dungeon_instances WHERE Id = @id", ("@id", id.ToString()))));
     }

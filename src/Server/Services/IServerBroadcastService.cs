@@ -4,5 +4,7 @@ public interface IServerBroadcastService
 {
     List<BroadcastMessage> GetPendingBroadcasts();
     void QueueAssetRefresh();
+    bool IsAssetRefreshPending();
+    void ClearAssetRefresh();
     void SetActiveConnectionCount(int count);
 }

@@ -628,6 +628,14 @@ public sealed partial class DungeonHandler : IClientMessageHandler
 
     private void ProcessPendingBroadcasts()
     {
+        // A queued asset refresh sends every connected player the manifest that 320 answers with.
+        if (_broadcastService.IsAssetRefreshPending())
+        {
+            _broadcastService.ClearAssetRefresh();
+            foreach (var session in _playerSessions.Values)
+                _ = HandleAssetManifestRequest(session.Connection, CancellationToken.None);
+        }
+
         var broadcasts = _broadcastService.GetPendingBroadcasts();
         // With nothing pending, nothing is logged or sent.
         if (broadcasts.Count == 0) return;

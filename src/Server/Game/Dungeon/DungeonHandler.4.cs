@@ -64,6 +64,44 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         var dungeonId = Guid.NewGuid();
         var seed = Random.Shared.Next();
 
+        var (layout, layoutV2) = await GenerateLayoutAsync(seed, tier);
+
+        // Mob levels come from bracketMin rather than the creator's level, so every member of a
+        // bracket faces the same mobs.
+        var simulation = new DungeonSimulation(layout, tier, _mobDefinitions, bracketMin, _mobAbilityDefinitions, _mobSpriteConfigs);
+
+        var instance = new DungeonInstance
+        {
+            Id = dungeonId,
+            Tier = tier,
+            Seed = seed,
+            Simulation = simulation,
+            CreatedAt = DateTime.UtcNow,
+            LevelBracketMin = bracketMin,
+            LevelBracketMax = bracketMax,
+            CreatorLevel = playerLevel,
+            CreatorCharacterId = session.CharacterId,
+            CreatorName = session.Character.Name,
+            LayoutV2 = layoutV2 // Store for sending tile sheets/objects to players
+        };
+
+        // The dungeon is registered before the creator is added, so others can join by id as soon
+        // as the creator's enter message is sent.
+        _dungeons[dungeonId] = instance;
+
+        _log.LogInformation(
+            "Player {Name} (Level {Level}) created dungeon {Id} (tier {Tier}, bracket {Min}-{Max})",
+            session.Character.Name, playerLevel, dungeonId, tier, bracketMin, bracketMax);
+
+        // Automatically add the player to the instance they just created
+        await AddPlayerToDungeonAsync(connection, session, instance, ct);
+    }
+
+    /// <summary>
+    /// Generates a dungeon's layout from its seed and tier: on creation, and again on restore.
+    /// </summary>
+    private async Task<(DungeonLayout Layout, DungeonLayoutV2? LayoutV2)> GenerateLayoutAsync(int seed, int tier)
+    {
         // Generate NEW V3 dungeon with per-tile control (fallback to V2, then V1)
         DungeonLayoutV2? layoutV2 = null;
         DungeonLayout layout;
@@ -114,35 +152,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
             }
         }
 
-        // Mob levels come from bracketMin rather than the creator's level, so every member of a
-        // bracket faces the same mobs.
-        var simulation = new DungeonSimulation(layout, tier, _mobDefinitions, bracketMin, _mobAbilityDefinitions, _mobSpriteConfigs);
-
-        var instance = new DungeonInstance
-        {
-            Id = dungeonId,
-            Tier = tier,
-            Seed = seed,
-            Simulation = simulation,
-            CreatedAt = DateTime.UtcNow,
-            LevelBracketMin = bracketMin,
-            LevelBracketMax = bracketMax,
-            CreatorLevel = playerLevel,
-            CreatorCharacterId = session.CharacterId,
-            CreatorName = session.Character.Name,
-            LayoutV2 = layoutV2 // Store for sending tile sheets/objects to players
-        };
-
-        // The dungeon is registered before the creator is added, so others can join by id as soon
-        // as the creator's enter message is sent.
-        _dungeons[dungeonId] = instance;
-
-        _log.LogInformation(
-            "Player {Name} (Level {Level}) created dungeon {Id} (tier {Tier}, bracket {Min}-{Max})",
-            session.Character.Name, playerLevel, dungeonId, tier, bracketMin, bracketMax);
-
-        // Automatically add the player to the instance they just created
-        await AddPlayerToDungeonAsync(connection, session, instance, ct);
+        return (layout, layoutV2);
     }
 
     private async Task HandleDungeonJoin(IConnection connection, DungeonPlayerSession session, ReadOnlyMemory<byte> payload, CancellationToken ct)
@@ -424,8 +434,8 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         // reports as restore_failed.
         try
         {
-            // Regenerate layout from seed (mobs already in DB have this layout)
-            var layout = DungeonGenerator.Generate(persisted.Seed, persisted.Tier);
+            // Regenerate layout from seed with the chain that created it (mobs already in DB have this layout)
+            var (layout, layoutV2) = await GenerateLayoutAsync(persisted.Seed, persisted.Tier);
 
             // Create simulation and respawn all mobs (fresh wave)
             // Pass mobSpriteConfigs to ensure sprite configs are applied on restore
@@ -455,8 +465,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
                 }
             }
 
-            // LayoutV2 is not set, so players joining a restored dungeon get only the RLE tile
-            // map. IsPersisted is false because the saved row is about to be deleted.
+            // IsPersisted is false because the saved row is about to be deleted.
             var instance = new DungeonInstance
             {
                 Id = persisted.Id,
@@ -470,6 +479,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
                 CreatorCharacterId = persisted.CreatorCharacterId,
                 CreatorName = persisted.CreatorName,
                 BossKilled = persisted.BossKilled,
+                LayoutV2 = layoutV2,
                 IsPersisted = false,
                 LastPlayerActivity = DateTime.UtcNow
             };
@@ -543,10 +553,10 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         // Reset exit portal
         foreach (var portal in instance.Simulation.Portals.Values)
         {
-            // Only exit portals are deactivated. Every other portal keeps its current state.
+            // Exit portals are active again, as in a new dungeon. Every other portal keeps its current state.
             if (portal.Type == PortalType.Exit)
             {
-                portal.IsActive = false;
+                portal.IsActive = true;
             }
         }
 

@@ -146,9 +146,11 @@ public sealed partial class DungeonHandler : IClientMessageHandler
             })
             .ToListAsync(ct);
 
+        // A non-empty CDN_BASE_URL points the clients at the store the admin pages read from.
+        var cdnUrl = Environment.GetEnvironmentVariable("CDN_BASE_URL");
         var payload = new
         {
-            cdnBaseUrl = "https://assets.cdn.example/downloads/",
+            cdnBaseUrl = string.IsNullOrEmpty(cdnUrl) ? "https://assets.cdn.example/downloads/" : $"{cdnUrl}/downloads/",
             assets
         };
 

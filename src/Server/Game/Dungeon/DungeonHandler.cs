@@ -176,6 +176,9 @@ namespace Server.Game.Dungeon
                                 _broadcastService.QueueAssetRefresh();
                                 break;
                             case "force_reconnect":
+                                // Closing runs the usual disconnect clean-up; the clients reconnect.
+                                foreach (var session in _playerSessions.Values)
+                                    _ = session.Connection.CloseAsync("force_reconnect");
                                 break;
                         }
                     }

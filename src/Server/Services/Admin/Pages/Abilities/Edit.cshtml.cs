@@ -60,6 +60,7 @@ public class EditModel : AdminPageModel
         // Every path that returns Page(), including the catch, re-renders the damage type and
         // summon dropdowns, so they are loaded before any branch.
         await LoadLookups();
+        Ability.Description ??= "";
 
         try
         {
