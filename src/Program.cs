@@ -164,6 +164,9 @@ internal class Program
             catch { return Results.StatusCode(503); }
         });
 
+        // Files under wwwroot (the admin layout's css/tailwind.css) are answered before the session
+        // middleware, so a stylesheet request loads no session.
+        app.UseStaticFiles();
         app.UseSession();
         // Idle sockets get a keep-alive ping every 20 seconds.
         app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
