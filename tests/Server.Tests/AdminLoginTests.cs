@@ -24,4 +24,16 @@ public class AdminLoginTests
         Assert.Equal(HttpStatusCode.Redirect, after.StatusCode);
         Assert.Equal("/admin/login", after.Headers.Location!.OriginalString);
     }
+
+    [Fact]
+    public async Task LayoutLinksTheServedTailwindStylesheet()
+    {
+        using var admin = await AdminClient.LoginAsync(_f);
+        var href = System.Text.RegularExpressions.Regex.Match(await admin.GetStringAsync("/admin/items"), "<link rel=\"stylesheet\" href=\"([^\"]+)\"").Groups[1].Value;
+        var css = await admin.Http.GetAsync(href);
+        Assert.Equal(HttpStatusCode.OK, css.StatusCode);
+        Assert.Equal("text/css", css.Content.Headers.ContentType!.MediaType);
+        var body = await css.Content.ReadAsStringAsync();
+        foreach (var utility in new[] { ".inset-0", ".grid-cols-", ".bg-green-500", ".h-5" }) Assert.Contains(utility, body);
+    }
 }
