@@ -632,8 +632,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         if (_broadcastService.IsAssetRefreshPending())
         {
             _broadcastService.ClearAssetRefresh();
-            foreach (var session in _playerSessions.Values)
-                _ = HandleAssetManifestRequest(session.Connection, CancellationToken.None);
+            _ = SendAssetManifestAsync(_playerSessions.Values.Select(s => s.Connection).ToList(), CancellationToken.None);
         }
 
         var broadcasts = _broadcastService.GetPendingBroadcasts();

@@ -125,7 +125,14 @@ public sealed partial class DungeonHandler : IClientMessageHandler
     #endregion
     #region Client Asset Manifest
 
-    private async Task HandleAssetManifestRequest(IConnection connection, CancellationToken ct)
+    private Task HandleAssetManifestRequest(IConnection connection, CancellationToken ct) =>
+        SendAssetManifestAsync([connection], ct);
+
+    /// <summary>
+    /// Loads the manifest once and sends it to each connection: the one that asked (320), or every
+    /// player on an asset refresh.
+    /// </summary>
+    private async Task SendAssetManifestAsync(IEnumerable<IConnection> connections, CancellationToken ct)
     {
         using var scope = _scopeFactory.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<GameDbContext>();
@@ -154,7 +161,8 @@ public sealed partial class DungeonHandler : IClientMessageHandler
             assets
         };
 
-        await SendAsync(connection, 321, payload, ct);
+        foreach (var connection in connections)
+            await SendAsync(connection, 321, payload, ct);
         _log.LogInformation("Sent asset manifest with {Count} files", assets.Count);
     }
 
