@@ -72,48 +72,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
             // The same seed and tier go to every generator in the fallback chain.
             var seed = Random.Shared.Next();
 
-            // Try V3 first, fall back to V2, then V1
-            DungeonLayoutV2? layoutV2 = null;
-            DungeonLayout layout;
-            try
-            {
-                // Each attempt gets its own scope, so its DbContext is disposed when the block
-                // exits. The V2 retry below opens a fresh one.
-                using var scope = _scopeFactory.CreateScope();
-                var db = scope.ServiceProvider.GetRequiredService<GameDbContext>();
-                var generatorV3 = new DungeonGeneratorV3(db, seed, tier);
-                layoutV2 = await generatorV3.GenerateAsync();
-
-                // If V3 produced no tiles, fallback to V2
-                if (layoutV2.TileDetails.Count == 0)
-                {
-                    _log.LogWarning("V3 generator produced no tiles, falling back to V2");
-                    var generatorV2 = new DungeonGeneratorV2(db, seed, tier);
-                    layoutV2 = await generatorV2.GenerateAsync();
-                }
-
-                layout = layoutV2;
-                _log.LogInformation("Generated dungeon - {RoomCount} rooms, {TileCount} visual tiles",
-                    layoutV2.Rooms.Count, layoutV2.TileDetails?.Count ?? 0);
-            }
-            catch (Exception ex)
-            {
-                _log.LogWarning(ex, "Dungeon generator failed, falling back to V2");
-                try
-                {
-                    using var scope = _scopeFactory.CreateScope();
-                    var db = scope.ServiceProvider.GetRequiredService<GameDbContext>();
-                    var generatorV2 = new DungeonGeneratorV2(db, seed, tier);
-                    layoutV2 = await generatorV2.GenerateAsync();
-                    layout = layoutV2;
-                }
-                catch (Exception ex2)
-                {
-                    _log.LogWarning(ex2, "V2 generator also failed, using V1");
-                    // V1 is the last resort and takes no database context.
-                    layout = DungeonGenerator.Generate(seed, tier);
-                }
-            }
+            var (layout, layoutV2) = await GenerateLayoutAsync(seed, tier);
 
             var simulation = new DungeonSimulation(layout, tier, _mobDefinitions, bracketMin, _mobAbilityDefinitions, _mobSpriteConfigs);
             instance = new DungeonInstance

@@ -98,7 +98,8 @@ public sealed partial class DungeonHandler : IClientMessageHandler
     }
 
     /// <summary>
-    /// Generates a dungeon's layout from its seed and tier: on creation, and again on restore.
+    /// Generates a dungeon's layout from its seed and tier: on creation (312 and quick-join), and
+    /// again on restore.
     /// </summary>
     private async Task<(DungeonLayout Layout, DungeonLayoutV2? LayoutV2)> GenerateLayoutAsync(int seed, int tier)
     {
