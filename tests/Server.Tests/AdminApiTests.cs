@@ -108,6 +108,12 @@ public class AdminApiTests : IAsyncLifetime
         string? error = "already_online";
         for (int i = 0; i < 50 && error == "already_online"; i++, await Task.Delay(100)) error = await LoginErrorAsync(target.name);
         Assert.Null(error);
+
+        // As with banning, a moderator cannot lift the ban of an account ranked at or above them.
+        var admin = await AccountAsync(_f, 30);
+        await _f.ExecuteAsync("UPDATE accounts SET IsBanned=1 WHERE Id=@id", ("@id", admin.id));
+        Assert.Equal(HttpStatusCode.BadRequest, (await mod.http.PostAsync($"/api/admin/accounts/{admin.id}/unban", null)).StatusCode);
+        Assert.True(Convert.ToBoolean(await _f.ScalarAsync("SELECT IsBanned FROM accounts WHERE Id=@id", ("@id", admin.id))));
     }
 
     [Fact]

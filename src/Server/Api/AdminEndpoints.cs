@@ -295,6 +295,11 @@ namespace Server.Api
             if (targetAccount == null)
                 return NotFound(new { error = "Account not found" });
 
+            // 자기보다 낮은 역할만 밴 해제 가능
+            var caller = auth.Account!;
+            if (targetAccount.Role >= caller.Role)
+                return BadRequest(new { error = "Cannot unban someone at your level or above" });
+
             // An account that is not banned is answered with 400 rather than treated as success.
             if (!targetAccount.IsBanned)
                 return BadRequest(new { error = "Account is not banned" });
