@@ -967,7 +967,10 @@ public class DungeonGeneratorV3
                                 SpriteSheetId = objTemplate.SpriteSheetId ?? 0,
                                 FrameIndex = objTemplate.FrameIndex,
                                 BlocksMovement = objTemplate.BlocksMovement,
-                                IsInteractable = objTemplate.IsInteractable
+                                IsInteractable = objTemplate.IsInteractable,
+                                IsTrap = objTemplate.Type == ObjectTemplateType.Trap || objTemplate.Type == ObjectTemplateType.Hazard,
+                                TrapDamage = objTemplate.Damage,
+                                LootTableId = objTemplate.LootTableId
                             });
 
                             if (objTemplate.BlocksMovement)
