@@ -232,6 +232,14 @@ public class InventoryCraftingStashTests
         Assert.Equal("Ice Sword", inv.GetProperty("equipment").GetProperty("weapon").GetProperty("name").GetString());
         Assert.Equal("Sword", inv.GetProperty("items")[0].GetProperty("name").GetString());
         Assert.Equal(JsonValueKind.Null, inv.GetProperty("items")[1].ValueKind);
+
+        // With the bag full, the displaced weapon takes the slot of the one being equipped.
+        for (int s = 1; s < 29; s++) await GiveAsync(p, 9, s);
+        await GiveAsync(p, 21, 29);
+        await p.C.SendPascalAsync(502, new { SlotIndex = 29 });
+        inv = await p.C.WaitForAsync(501);
+        Assert.Equal("Ice Sword", inv.GetProperty("items")[29].GetProperty("name").GetString());
+        Assert.Equal("Sword", inv.GetProperty("items")[0].GetProperty("name").GetString());
     }
 
     /// <summary>Each DungeonEquipmentSlot comes back under its name, and that name (in any case) unequips it.</summary>

@@ -174,13 +174,13 @@ public sealed partial class DungeonHandler : IClientMessageHandler
             existingEquipped.EquipSlot = null;
 
             var usedSlots = await db.Set<DungeonCharacterItem>()
-                .Where(i => i.CharacterId == session.CharacterId && !i.IsEquipped)
+                .Where(i => i.CharacterId == session.CharacterId && !i.IsEquipped && i.Id != item.Id)
                 .Select(i => i.SlotIndex)
                 .ToListAsync(ct);
 
             // Picks the lowest grid slot with no unequipped item, e.g. used {0, 1, 3} gives 2. The
-            // item being equipped is still unequipped in the database at this point, so its slot
-            // counts as used and the displaced item cannot land on it.
+            // item being equipped leaves the grid below, so its slot counts as free and the
+            // displaced item may land on it.
             existingEquipped.SlotIndex = Enumerable.Range(0, 30).FirstOrDefault(s => !usedSlots.Contains(s));
         }
 
