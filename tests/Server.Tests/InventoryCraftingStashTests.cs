@@ -287,10 +287,16 @@ public class InventoryCraftingStashTests
         Assert.Equal(1, items.GetArrayLength());
         Assert.Equal(3, await CountAsync(p, 1));
 
+        // A full stash still takes more of an item it holds a stack of.
+        for (int s = 1; s < 50; s++)
+            await _f.ExecuteAsync("INSERT INTO dungeon_stash_items (CharacterId, ItemDefinitionId, Quantity, SlotIndex, StoredAt) VALUES (@c,31,1,@s,UTC_TIMESTAMP())", ("@c", p.Char), ("@s", s));
+        Assert.True((await p.C.RequestAsync(612, new { inventorySlot = 0, quantity = 1 }, 614)).GetProperty("success").GetBoolean());
+        await _f.ExecuteAsync("DELETE FROM dungeon_stash_items WHERE CharacterId=@c AND SlotIndex > 0", ("@c", p.Char));
+
         await p.C.RequestAsync(616, new { stashSlot = 0, quantity = 5 }, 614);
-        Assert.Equal(8, await CountAsync(p, 1));
+        Assert.Equal(7, await CountAsync(p, 1));
         Assert.Equal(1L, Convert.ToInt64(await _f.ScalarAsync("SELECT COUNT(*) FROM dungeon_character_items WHERE CharacterId=@c", ("@c", p.Char))));
-        Assert.Equal(2, Convert.ToInt32(await _f.ScalarAsync("SELECT Quantity FROM dungeon_stash_items WHERE CharacterId=@c", ("@c", p.Char))));
+        Assert.Equal(3, Convert.ToInt32(await _f.ScalarAsync("SELECT Quantity FROM dungeon_stash_items WHERE CharacterId=@c", ("@c", p.Char))));
     }
 
     /// <summary>Request (610), deposit (612) and withdraw (616) all refuse a plain account on 614.</summary>

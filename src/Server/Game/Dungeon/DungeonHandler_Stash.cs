@@ -84,7 +84,10 @@ namespace Server.Game.Dungeon
                 }
 
                 // The slot is still negative only when every index below STASH_SLOTS is in use.
-                if (targetSlot < 0)
+                if (targetSlot < 0
+                    && !(invItem.ItemDefinition?.Stackable == true
+                         && await db.DungeonStashItems.AnyAsync(s => s.CharacterId == session.CharacterId
+                                                                  && s.ItemDefinitionId == invItem.ItemDefinitionId, ct)))
                 {
                     await SendAsync(connection, PacketId.UiAlertResponse,
                         new { success = false, error = "stash_full", message = "Your stash is full!" }, ct);
