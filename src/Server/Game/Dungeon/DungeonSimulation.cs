@@ -843,8 +843,8 @@ public class DungeonSimulation
         // Process status effects first
         UpdatePlayerStatusEffects(player);
 
-        // Stunned players can't act
-        if (player.IsStunned) return;
+        // Stunned or dead players can't act
+        if (player.IsStunned || !player.IsAlive) return;
 
         // CC status effects
         if (!player.IsRooted && !player.IsFeared)
@@ -920,7 +920,7 @@ public class DungeonSimulation
             effect.Duration -= TickDelta;
 
             // Process DOT damage
-            if (effect.DamagePerTick > 0)
+            if (effect.DamagePerTick > 0 && player.IsAlive)
             {
                 effect.NextTickIn -= TickDelta;
                 if (effect.NextTickIn <= 0)
