@@ -208,5 +208,23 @@ public class AdminPlayersBroadcastTests
         var json = JsonDocument.Parse(body).RootElement;
         Assert.True(json.GetProperty("success").GetBoolean());
         Assert.Equal("recipes", json.GetProperty("refreshed")[0].GetString());
+
+        // With every loot table disabled, the loot refresh seeds nothing over the existing rows.
+        var enabled = Convert.ToString(await _f.ScalarAsync("SELECT CAST(GROUP_CONCAT(Id) AS CHAR) FROM dungeon_loot_tables WHERE IsEnabled=1"));
+        await _f.ExecuteAsync("UPDATE dungeon_loot_tables SET IsEnabled=0");
+        try
+        {
+            using var loot = new HttpRequestMessage(HttpMethod.Post, "/admin/api?handler=RefreshCache&type=loot");
+            loot.Headers.Add("RequestVerificationToken", token);
+            var lootRes = await admin.Http.SendAsync(loot);
+            Assert.True(lootRes.StatusCode == HttpStatusCode.OK, await lootRes.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            await _f.ExecuteAsync("UPDATE dungeon_loot_tables SET IsEnabled=1 WHERE FIND_IN_SET(Id, @ids)", ("@ids", enabled));
+            using var again = new HttpRequestMessage(HttpMethod.Post, "/admin/api?handler=RefreshCache&type=loot");
+            again.Headers.Add("RequestVerificationToken", token);
+            await admin.Http.SendAsync(again);
+        }
     }
 }

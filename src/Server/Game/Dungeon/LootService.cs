@@ -54,9 +54,9 @@ public class LootService
             .ToListAsync();
         
         // Seed default loot tables if none exist
-        if (tables.Count == 0)
+        if (tables.Count == 0 && !await db.Set<DungeonLootTable>().AnyAsync())
         {
-            // Seeding also runs when tables exist but all of them are disabled. The seed path
+            // Seeding runs only when no tables exist at all, enabled or not. The seed path
             // writes the mob mappings too, so the mapping seed below does not fire after it.
             tables = await SeedDefaultLootTablesAsync(db);
         }
@@ -71,9 +71,12 @@ public class LootService
         // Seed default mappings if none exist
         if (mappings.Count == 0 && tables.Count > 0)
         {
-            // These default mappings point at fixed table IDs, whichever tables actually exist.
+            // These default mappings point at fixed table IDs; only those whose table exists are kept.
             _log.LogInformation("No mob loot table mappings found, seeding defaults...");
-            var defaultMappings = GetDefaultMobLootTableMappings(tables);
+            var existingTableIds = await db.Set<DungeonLootTable>().Select(t => t.Id).ToListAsync();
+            var defaultMappings = GetDefaultMobLootTableMappings(tables)
+                .Where(m => existingTableIds.Contains(m.LootTableId))
+                .ToList();
             // The save is followed by a reload so that the LootTable navigation is filled in, the
             // same way as a normal load.
             db.Set<DungeonMobLootTable>().AddRange(defaultMappings);
