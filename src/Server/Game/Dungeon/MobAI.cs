@@ -23,6 +23,7 @@ namespace Server.Game.Dungeon
 
             // Update status effects
             UpdateStatusEffects(mob, sim, deltaTime);
+            if (!mob.IsAlive) return;
 
             // Check phase transitions
             CheckPhaseTransition(mob);
