@@ -91,6 +91,9 @@ public class AdminContentPagesTests
         await a.PostFormAsync("/admin/mobs/edit?handler=AddAnimation", F("mobId", mob, "animationId", anim, "overrideKey", "shamble", "priority", 1), "/admin/mobs/edit");
         var html = await a.GetStringAsync("/admin/mobs/edit?id=" + mob);
         Assert.Contains(tableName, html); Assert.Contains(abilityName, html); Assert.Contains("shamble", html);
+        // The page a save returns still lists the mob's abilities and animations.
+        html = await (await a.PostFormAsync("/admin/mobs/edit", F("Mob.Id", mob, "Mob.Name", Name("Wight"), "action", "save"))).Content.ReadAsStringAsync();
+        Assert.Contains("Changes saved", html); Assert.Contains(abilityName, html); Assert.Contains("shamble", html);
         Assert.Equal(1L, await Q("SELECT COUNT(*) FROM dungeon_mob_ability_assignments WHERE MobDefinitionId=@id", mob));
 
         var assignment = Convert.ToInt32(await Q("SELECT Id FROM dungeon_mob_ability_assignments WHERE MobDefinitionId=@id", mob));

@@ -175,6 +175,35 @@ public class EditModel : AdminPageModel
             .OrderBy(t => t.Name)
             .ToListAsync();
 
+        ResistanceTypes = await _db.DamageResistanceTypes
+            .Where(r => r.IsEnabled)
+            .OrderBy(r => r.SortOrder)
+            .ToListAsync();
+
+        AllAbilities = await _db.MobAbilityDefinitions
+            .Where(a => a.IsEnabled)
+            .OrderBy(a => a.Name)
+            .ToListAsync();
+
+        AllAnimations = await _db.MobAnimationDefinitions
+            .Include(a => a.SpriteSheet)
+            .Where(a => a.IsEnabled)
+            .OrderBy(a => a.SpriteSheet.Name)
+            .ThenBy(a => a.Key)
+            .ToListAsync();
+
+        MobAbilities = await _db.MobAbilityAssignments
+            .Include(a => a.AbilityDefinition)
+            .Where(a => a.MobDefinitionId == Mob.Id)
+            .OrderBy(a => a.AbilityDefinition.Name)
+            .ToListAsync();
+
+        MobAnimations = await _db.MobAnimationAssignments
+            .Include(a => a.AnimationDefinition).ThenInclude(d => d.SpriteSheet)
+            .Where(a => a.MobDefinitionId == Mob.Id)
+            .OrderBy(a => a.AnimationDefinition.Key)
+            .ToListAsync();
+
         // Handle checkbox for IsEnabled
         Mob.IsEnabled = Request.Form.ContainsKey("Mob.IsEnabled");
         // Blank text inputs may bind as null; these columns are given non-null values.
