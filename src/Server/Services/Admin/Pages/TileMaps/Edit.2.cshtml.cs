@@ -94,17 +94,23 @@ WriteAttributeValue(" ", 1051, Model.IsError ? "bg-red-900/50 text-red-300" : "b
 
         __tagHelperExecutionContext = __tagHelperScopeManager.Begin("form", global::Microsoft.AspNetCore.Razor.TagHelpers.TagMode.StartTagAndEndTag, "dca533e1a2116838f9b471f6bb9df5e413ea113de64ef501bfe545a886f4c26914306", async() => {
             WriteLiteral(@"
-            <input type=""hidden"" asp-for=""Sheet.Id"" />
+            <input type=""hidden"" id=""Sheet_Id"" name=""Sheet.Id"" value=""");
+            Write(Model.Sheet.Id);
+            WriteLiteral(@""" />
             
             <div>
                 <label class=""block text-sm text-gray-400 mb-1"">Sheet Name *</label>
-                <input type=""text"" asp-for=""Sheet.Name"" class=""input w-full"" required />
+                <input type=""text"" id=""Sheet_Name"" name=""Sheet.Name"" value=""");
+            Write(Model.Sheet.Name);
+            WriteLiteral(@""" class=""input w-full"" required />
             </div>
             
             <div>
                 <label class=""block text-sm text-gray-400 mb-1"">CDN Image Path</label>
                 <div class=""flex flex-col sm:flex-row gap-2"">
-                    <input type=""text"" asp-for=""Sheet.CdnPath"" class=""input flex-1"" placeholder=""textures/tilemaps/dungeon.png"" />
+                    <input type=""text"" id=""Sheet_CdnPath"" name=""Sheet.CdnPath"" value=""");
+            Write(Model.Sheet.CdnPath);
+            WriteLiteral(@""" class=""input flex-1"" placeholder=""textures/tilemaps/dungeon.png"" />
                     <button type=""button"" onclick=""openCdnBrowser()"" class=""btn btn-secondary text-xs md:text-sm whitespace-nowrap"">Browse CDN</button>
                 </div>
             </div>
@@ -112,32 +118,47 @@ WriteAttributeValue(" ", 1051, Model.IsError ? "bg-red-900/50 text-red-300" : "b
             <div class=""grid grid-cols-2 gap-3 md:gap-4"">
                 <div>
                     <label class=""block text-sm text-gray-400 mb-1"">Columns</label>
-                    <input type=""number"" asp-for=""Sheet.Columns"" class=""input w-full"" min=""1"" value=""1"" />
+                    <input type=""number"" id=""Sheet_Columns"" name=""Sheet.Columns"" class=""input w-full"" min=""1"" value=""");
+            Write(Model.Sheet.Columns);
+            WriteLiteral(@""" />
                 </div>
                 <div>
                     <label class=""block text-sm text-gray-400 mb-1"">Rows</label>
-                    <input type=""number"" asp-for=""Sheet.Rows"" class=""input w-full"" min=""1"" value=""1"" />
+                    <input type=""number"" id=""Sheet_Rows"" name=""Sheet.Rows"" class=""input w-full"" min=""1"" value=""");
+            Write(Model.Sheet.Rows);
+            WriteLiteral(@""" />
                 </div>
             </div>
             
             <div class=""grid grid-cols-2 gap-3 md:gap-4"">
                 <div>
                     <label class=""block text-sm text-gray-400 mb-1"">Tile Width (px)</label>
-                    <input type=""number"" asp-for=""Sheet.TileWidth"" class=""input w-full"" min=""1"" value=""16"" />
+                    <input type=""number"" id=""Sheet_TileWidth"" name=""Sheet.TileWidth"" class=""input w-full"" min=""1"" value=""");
+            Write(Model.Sheet.TileWidth);
+            WriteLiteral(@""" />
                 </div>
                 <div>
                     <label class=""block text-sm text-gray-400 mb-1"">Tile Height (px)</label>
-                    <input type=""number"" asp-for=""Sheet.TileHeight"" class=""input w-full"" min=""1"" value=""16"" />
+                    <input type=""number"" id=""Sheet_TileHeight"" name=""Sheet.TileHeight"" class=""input w-full"" min=""1"" value=""");
+            Write(Model.Sheet.TileHeight);
+            WriteLiteral(@""" />
                 </div>
             </div>
             
             <div>
                 <label class=""block text-sm text-gray-400 mb-1"">Description</label>
-                <textarea asp-for=""Sheet.Description"" class=""input w-full"" rows=""2""></textarea>
+                <textarea id=""Sheet_Description"" name=""Sheet.Description"" class=""input w-full"" rows=""2"">");
+            Write(Model.Sheet.Description);
+            WriteLiteral(@"</textarea>
             </div>
             
             <div class=""flex items-center gap-2"">
-                <input type=""checkbox"" asp-for=""Sheet.IsActive"" id=""isActive"" class=""rounded"" />
+                <input type=""checkbox"" name=""Sheet.IsActive"" id=""isActive"" class=""rounded"" value=""true""");
+            if (Model.Sheet.IsActive)
+            {
+                WriteLiteral(" checked");
+            }
+            WriteLiteral(@" />
                 <label for=""isActive"" class=""text-gray-300"">Active (visible to clients)</label>
             </div>
             
@@ -1083,7 +1104,9 @@ WriteAttributeValue("", 13433, GetSocketBadgeClass(tile.SocketW), 13433, 34, fal
 
         __tagHelperExecutionContext = __tagHelperScopeManager.Begin("form", global::Microsoft.AspNetCore.Razor.TagHelpers.TagMode.StartTagAndEndTag, "dca533e1a2116838f9b471f6bb9df5e413ea113de64ef501bfe545a886f4c26976974", async() => {
             WriteLiteral(@"
-            <input type=""hidden"" name=""sheetId"" value=""@Model.Sheet.Id"" />
+            <input type=""hidden"" name=""sheetId"" value=""");
+            Write(Model.Sheet.Id);
+            WriteLiteral(@""" />
             <input type=""hidden"" name=""tileDefId"" id=""tileDefId"" />
             <input type=""hidden"" name=""frameIndex"" id=""tileFrameIndex"" />
             
@@ -1272,7 +1295,7 @@ WriteAttributeValue("", 13433, GetSocketBadgeClass(tile.SocketW), 13433, 34, fal
 #line 357 "Services/Admin/Pages/TileMaps/Edit.cshtml"
 // The relative DownloadPath goes to the click handler, not assetUrl. What gets stored is therefore
 // the path, and the CDN root is added again each time the page is rendered.
-WriteAttributeValue("", 24393, asset.DownloadPath, 24393, 19, false);
+WriteAttributeValue("", 24393, System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(asset.DownloadPath), 24393, 19, false);
 
 #line default
 #line hidden
@@ -1360,10 +1383,15 @@ WriteAttributeValue("", 24526, asset.FilePath, 24526, 15, false);
             WriteLiteral(@"
     <script>
         // Pass PHP-like variables to JavaScript
-        window.sheetColumns = @Model.Sheet.Columns;
-        window.sheetRows = @Model.Sheet.Rows;
-        window.tileWidth = @Model.Sheet.TileWidth;
-        window.tileHeight = @Model.Sheet.TileHeight;
+        window.sheetColumns = ");
+            Write(Model.Sheet.Columns);
+            WriteLiteral(";\n        window.sheetRows = ");
+            Write(Model.Sheet.Rows);
+            WriteLiteral(";\n        window.tileWidth = ");
+            Write(Model.Sheet.TileWidth);
+            WriteLiteral(";\n        window.tileHeight = ");
+            Write(Model.Sheet.TileHeight);
+            WriteLiteral(@";
         
         // Grid overlay for sheet preview
         const previewImg = document.getElementById('sheetPreview');
@@ -1374,10 +1402,10 @@ WriteAttributeValue("", 24526, asset.FilePath, 24526, 15, false);
                 overlay.width = previewImg.width;
                 overlay.height = previewImg.height;
                 const ctx = overlay.getContext('2d');
-                const cols = Model.Sheet.Columns;
-                const rows = Model.Sheet.Rows;
-                const tileW = Model.Sheet.TileWidth;
-                const tileH = Model.Sheet.TileHeight;
+                const cols = window.sheetColumns;
+                const rows = window.sheetRows;
+                const tileW = window.tileWidth;
+                const tileH = window.tileHeight;
                 
                 // Draw grid lines
                 ctx.strokeStyle = 'rgba(255, 255, 0, 0.5)';
@@ -1421,23 +1449,28 @@ WriteAttributeValue("", 24526, asset.FilePath, 24526, 15, false);
             document.getElementById('tileBlocksLOS').checked = false;
             
             // Load existing data if editing
-            @if (Model.TileDefinitions.Count > 0)
+");
+            if (Model.TileDefinitions.Count > 0)
             {
-                @:const tiles = @Html.Raw(System.Text.Json.JsonSerializer.Serialize(Model.TileDefinitions.Select(t => new { t.FrameIndex, t.Name, Type = t.Type.ToString(), SocketN = t.SocketN.ToString(), SocketE = t.SocketE.ToString(), SocketS = t.SocketS.ToString(), SocketW = t.SocketW.ToString(), t.IsWalkable, t.BlocksProjectiles, t.BlocksLineOfSight, t.Priority, t.Id })));
-                @:const tile = tiles.find(t => t.FrameIndex === frameIndex);
-                @:if (tile) {
-                    @:document.getElementById('tileName').value = tile.Name || '';
-                    @:document.getElementById('tileType').value = tile.Type || 'Floor';
-                    @:document.getElementById('tileSocketN').value = tile.SocketN || 'None';
-                    @:document.getElementById('tileSocketE').value = tile.SocketE || 'None';
-                    @:document.getElementById('tileSocketS').value = tile.SocketS || 'None';
-                    @:document.getElementById('tileSocketW').value = tile.SocketW || 'None';
-                    @:document.getElementById('tilePriority').value = tile.Priority || '0';
-                    @:document.getElementById('tileIsWalkable').checked = tile.IsWalkable || false;
-                    @:document.getElementById('tileBlocksProjectiles').checked = tile.BlocksProjectiles || false;
-                    @:document.getElementById('tileBlocksLOS').checked = tile.BlocksLineOfSight || false;
-                @:}
+                WriteLiteral("            const tiles = ");
+                Write(Html.Raw(System.Text.Json.JsonSerializer.Serialize(Model.TileDefinitions.Select(t => new { t.FrameIndex, t.Name, Type = t.Type.ToString(), SocketN = t.SocketN.ToString(), SocketE = t.SocketE.ToString(), SocketS = t.SocketS.ToString(), SocketW = t.SocketW.ToString(), t.IsWalkable, t.BlocksProjectiles, t.BlocksLineOfSight, t.Priority, t.Id }))));
+                WriteLiteral(@";
+            const tile = tiles.find(t => t.FrameIndex === frameIndex);
+            if (tile) {
+                document.getElementById('tileName').value = tile.Name || '';
+                document.getElementById('tileType').value = tile.Type || 'Floor';
+                document.getElementById('tileSocketN').value = tile.SocketN || 'None';
+                document.getElementById('tileSocketE').value = tile.SocketE || 'None';
+                document.getElementById('tileSocketS').value = tile.SocketS || 'None';
+                document.getElementById('tileSocketW').value = tile.SocketW || 'None';
+                document.getElementById('tilePriority').value = tile.Priority || '0';
+                document.getElementById('tileIsWalkable').checked = tile.IsWalkable || false;
+                document.getElementById('tileBlocksProjectiles').checked = tile.BlocksProjectiles || false;
+                document.getElementById('tileBlocksLOS').checked = tile.BlocksLineOfSight || false;
             }
+");
+            }
+            WriteLiteral(@"
             
             modal.classList.remove('hidden');
             modal.classList.add('flex');
