@@ -176,6 +176,10 @@ public class AdminWorldPagesTests
             rooms.Add(await PostAsync(a, "/admin/dungeonbuilder/rooms/edit", new() { ["Room.Name"] = $"room{type}{u}", ["Room.Type"] = type, ["Room.Width"] = "8", ["Room.Height"] = "8", ["Room.Weight"] = "100", ["Room.MinTier"] = "1", ["Room.TileGridJson"] = grid, ["Room.IsEnabled"] = "true" }));
         var palette = await PostAsync(a, "/admin/dungeonbuilder/palettes/edit", new() { ["Palette.Name"] = "pal" + u, ["Palette.MinRooms"] = "4", ["Palette.MaxRooms"] = "6", ["Palette.MinRoomWidth"] = "6", ["Palette.MaxRoomWidth"] = "10", ["Palette.MinRoomHeight"] = "6", ["Palette.MaxRoomHeight"] = "10", ["Palette.MinCorridorWidth"] = "2", ["Palette.MaxCorridorWidth"] = "3", ["Palette.FloorTemplateIdsJson"] = $"[{floor}]", ["Palette.WallTemplateIdsJson"] = $"[{wall}]", ["Palette.RoomTemplateIdsJson"] = JsonSerializer.Serialize(rooms), ["Palette.IsEnabled"] = "true" });
 
+        // A post without a name comes back with the palette's picks still in the form.
+        var refused = await a.PostFormAsync("/admin/dungeonbuilder/palettes/edit", new Dictionary<string, string> { ["Palette.Id"] = palette.ToString(), ["Palette.Name"] = "", ["Palette.FloorTemplateIdsJson"] = $"[{floor}]" });
+        Assert.Contains($"value=\"[{floor}]\"", await refused.Content.ReadAsStringAsync());
+
         // Test generation draws a map for the palette, tier and seed.
         var gen = await a.PostFormAsync("/admin/dungeonbuilder/testgen", new Dictionary<string, string> { ["paletteId"] = palette.ToString(), ["tier"] = "2", ["seed"] = "4242", ["width"] = "40", ["height"] = "30", ["minRooms"] = "1", ["maxRooms"] = "2" });
         var html = await gen.Content.ReadAsStringAsync();

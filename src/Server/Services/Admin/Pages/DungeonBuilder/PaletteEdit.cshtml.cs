@@ -93,6 +93,14 @@ public class PaletteEditModel : AdminPageModel
         // and needs them.
         await LoadReferenceData();
 
+        SelectedFloorIds = ParseIds(Palette.FloorTemplateIdsJson);
+        SelectedWallIds = ParseIds(Palette.WallTemplateIdsJson);
+        SelectedDoorIds = ParseIds(Palette.DoorTemplateIdsJson);
+        SelectedDecorationIds = ParseIds(Palette.DecorationIdsJson);
+        SelectedContainerIds = ParseIds(Palette.ContainerIdsJson);
+        SelectedTrapIds = ParseIds(Palette.TrapIdsJson);
+        SelectedRoomIds = ParseIds(Palette.RoomTemplateIdsJson);
+
         if (string.IsNullOrWhiteSpace(Palette.Name))
         {
             IsError = true;
@@ -150,14 +158,6 @@ public class PaletteEditModel : AdminPageModel
         }
 
         await _db.SaveChangesAsync();
-
-        SelectedFloorIds = ParseIds(Palette.FloorTemplateIdsJson);
-        SelectedWallIds = ParseIds(Palette.WallTemplateIdsJson);
-        SelectedDoorIds = ParseIds(Palette.DoorTemplateIdsJson);
-        SelectedDecorationIds = ParseIds(Palette.DecorationIdsJson);
-        SelectedContainerIds = ParseIds(Palette.ContainerIdsJson);
-        SelectedTrapIds = ParseIds(Palette.TrapIdsJson);
-        SelectedRoomIds = ParseIds(Palette.RoomTemplateIdsJson);
 
         // After SaveChangesAsync, Palette.Id holds the generated key for a new row, so both paths
         // come back to this palette's edit page.

@@ -79,6 +79,13 @@ public class EditModel : AdminPageModel
             .OrderBy(i => i.Name)
             .ToListAsync();
 
+        Entries = await _db.DungeonLootTableEntries
+            .Include(e => e.ItemDefinition)
+            .Where(e => e.LootTableId == LootTable.Id)
+            .OrderByDescending(e => e.Guaranteed)
+            .ThenByDescending(e => e.DropChance)
+            .ToListAsync();
+
         // Manually read checkbox values (BindProperty doesn't handle unchecked checkboxes correctly)
         LootTable.IsEnabled      = Request.Form.ContainsKey("LootTable.IsEnabled");
         LootTable.GuaranteedDrop = Request.Form.ContainsKey("LootTable.GuaranteedDrop");
@@ -128,13 +135,6 @@ public class EditModel : AdminPageModel
                 await _db.SaveChangesAsync();
                 // The page then shows the stored values rather than the posted object.
                 LootTable = existing;
-
-                Entries = await _db.DungeonLootTableEntries
-                    .Include(e => e.ItemDefinition)
-                    .Where(e => e.LootTableId == LootTable.Id)
-                    .OrderByDescending(e => e.Guaranteed)
-                    .ThenByDescending(e => e.DropChance)
-                    .ToListAsync();
 
                 Message = "Changes saved successfully.";
             }

@@ -80,6 +80,14 @@ public class EditModel : AdminPageModel
             .OrderBy(i => i.Name)
             .ToListAsync();
 
+        // Ingredients are not part of the posted form, so they are read again for the
+        // re-rendered page.
+        Ingredients = await _db.DungeonCraftingRecipeIngredients
+            .Include(i => i.ItemDefinition)
+            .Where(i => i.RecipeId == Recipe.Id)
+            .OrderBy(i => i.SlotOrder)
+            .ToListAsync();
+
         // An unchecked checkbox posts nothing, so the key's presence is the value; binding alone
         // would leave these false or stale.
         Recipe.IsEnabled = Request.Form.ContainsKey("Recipe.IsEnabled");
@@ -143,14 +151,6 @@ public class EditModel : AdminPageModel
                 Recipe = await _db.DungeonCraftingRecipes
                     .Include(r => r.OutputItem)
                     .FirstAsync(r => r.Id == existing.Id);
-
-                // Ingredients are not part of the posted form, so they are read again for the
-                // re-rendered page.
-                Ingredients = await _db.DungeonCraftingRecipeIngredients
-                    .Include(i => i.ItemDefinition)
-                    .Where(i => i.RecipeId == Recipe.Id)
-                    .OrderBy(i => i.SlotOrder)
-                    .ToListAsync();
 
                 Message = "Changes saved successfully.";
             }
