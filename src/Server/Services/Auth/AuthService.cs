@@ -1,127 +1,183 @@
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using System.Security.Cryptography;
-using System.Text;
 using DataServer.Data;
-using System.Text.Json;
+using Server.Redis;
+using Microsoft.Extensions.Logging;
+using StackExchange.Redis;
 
 namespace Server.Services.Auth;
 
-// -----------------------------------------------------------------------------
-// Auth Repository Contract
-// - Wraps EF Core access behind a clean interface so business logic is testable
-// -----------------------------------------------------------------------------
-public sealed class AccountsRepository : IAccountsRepository
+public sealed class AuthService : IAuthService
 {
-    private readonly GameDbContext _db;
-    public AccountsRepository(GameDbContext db) => _db = db;
-
-    public Task<DataServer.Data.Account?> FindByUsernameAsync(string username, CancellationToken ct = default)
-        => _db.Set<DataServer.Data.Account>().FirstOrDefaultAsync(a => a.Username == username, ct);
-
-    public Task<DataServer.Data.Account?> FindByEmailAsync(string email, CancellationToken ct = default)
-        => _db.Set<DataServer.Data.Account>().FirstOrDefaultAsync(a => a.Email == email, ct);
+    private readonly IAccountsRepository _repo;
+    private readonly IPasswordHasher _hasher;
+    private readonly IRedisManager _redis;
+    private readonly ILogger<AuthService> _log;
 
     /// <summary>
-    /// Saves immediately. After SaveChangesAsync, the returned instance carries any
-    /// database-generated key.
+    /// Runs atomically in Redis. A login is refused (0) only while the account's marker points at a
+    /// session key that still exists. A marker whose session has expired is stale and is replaced.
+    /// Both keys get the same TTL so they expire together.
     /// </summary>
-    public async Task<DataServer.Data.Account> AddAsync(DataServer.Data.Account account, CancellationToken ct = default)
-    {
-        _db.Add(account);
-        await _db.SaveChangesAsync(ct);
-        return account;
-    }
+    private const string LuaLoginAtom = @"
+      -- KEYS[1] = online:acct:{accountId}
+      -- KEYS[2] = sess:{token}
+      -- ARGV[1] = token
+      -- ARGV[2] = ttlSeconds
+      -- ARGV[3] = accountId
+
+      local existingToken = redis.call('GET', KEYS[1])
+      if existingToken then
+        local existingSessKey = 'sess:' .. existingToken
+        if redis.call('EXISTS', existingSessKey) == 1 then
+          return 0 -- truly already online
+        end
+        -- stale marker, clear it
+        redis.call('DEL', KEYS[1])
+      end
+
+      redis.call('SETEX', KEYS[1], ARGV[2], ARGV[1])
+      redis.call('SETEX', KEYS[2], ARGV[2], ARGV[3])
+      return 1
+    ";
 
     /// <summary>
-    /// Commits with its own SaveChangesAsync, so adding an account and adding a session are
-    /// separate saves.
+    /// The online marker is deleted only if it still holds this token, so logging out an older
+    /// token cannot clear a newer session's marker. The session key is always deleted.
     /// </summary>
-    public async Task AddSessionAsync(DataServer.Data.Session s, CancellationToken ct = default)
+    private const string LuaLogoutAtom = @"
+        -- KEYS[1] = online:acct:{accountId}
+        -- KEYS[2] = sess:{token}
+        -- ARGV[1] = token
+
+        if redis.call('GET', KEYS[1]) == ARGV[1] then
+          redis.call('DEL', KEYS[1])
+        end
+        redis.call('DEL', KEYS[2])
+        return 1
+        ";
+
+    public AuthService(IAccountsRepository repo, IPasswordHasher hasher, IRedisManager redis, ILogger<AuthService> log)
     {
-        _db.Add(s);
-        await _db.SaveChangesAsync(ct);
-    }
-}
-
-// -----------------------------------------------------------------------------
-// Admin Token Validation Service
-// -----------------------------------------------------------------------------
-public sealed class AdminAuthResult
-{
-    public bool IsAuthorized { get; init; }
-    public DataServer.Data.Account? Account { get; init; }
-    public string? Error { get; init; }
-    
-    /// <summary>
-    /// On success Account is always set and Error is null. Fail sets Error and leaves Account null.
-    /// </summary>
-    public static AdminAuthResult Success(DataServer.Data.Account account) => 
-        new() { IsAuthorized = true, Account = account };
-    
-    public static AdminAuthResult Fail(string error) => 
-        new() { IsAuthorized = false, Error = error };
-}
-
-public sealed class AdminAuthService : IAdminAuthService
-{
-    private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ILogger<AdminAuthService> _log;
-
-    public AdminAuthService(IServiceScopeFactory scopeFactory, ILogger<AdminAuthService> log)
-    {
-        _scopeFactory = scopeFactory;
+        _repo = repo;
+        _hasher = hasher;
+        _redis = redis;
         _log = log;
     }
 
-    public async Task<AdminAuthResult> ValidateAsync(string token, DataServer.Data.AccountRole requiredRole = DataServer.Data.AccountRole.Admin)
+    public async Task<(bool Ok, string? Error)> RegisterAsync(string username, string password, string? email, CancellationToken ct = default)
     {
-        // Empty or whitespace-only tokens are rejected before any database access.
-        if (string.IsNullOrWhiteSpace(token))
-            return AdminAuthResult.Fail("Missing authorization token");
+        // Username must be 3 to 32 characters and the password at least 8. A null or blank email
+        // is accepted and skips the duplicate-email lookup.
+        if (string.IsNullOrWhiteSpace(username) || username.Length is < 3 or > 32)
+            return (false, "invalid_username");
+        if (string.IsNullOrWhiteSpace(password) || password.Length < 8)
+            return (false, "weak_password");
+        if (email is { Length: > 255 })
+            return (false, "invalid_email");
 
-        // Each call gets its own scope and GameDbContext, disposed when ValidateAsync returns.
-        using var scope = _scopeFactory.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<GameDbContext>();
+        username = username.Trim();
+        email = email?.Trim();
 
-        // Only the hash is compared, so Sessions.TokenHash must hold the lowercase hex SHA-256 of
-        // the UTF-8 token, as game login stores it. The 32 hash bytes give a 64-character string.
-        var tokenHash = HashTokenToBase64(token);
-        _log.LogDebug("Validating token, computed hash: {Hash}", tokenHash);
-        
-        // A session matches only if it is unrevoked and ExpiresAt is later than the current UTC
-        // time, so expiry times must be stored in UTC.
-        var session = await db.Sessions
-            .Include(s => s.Account)
-            .Where(s => s.TokenHash == tokenHash && s.RevokedAt == null && s.ExpiresAt > DateTime.UtcNow)
-            .FirstOrDefaultAsync();
+        var exists = await _repo.FindByUsernameAsync(username, ct);
+        if (exists is not null) return (false, "username_taken");
 
-        if (session == null)
+        var dupEmail = !string.IsNullOrWhiteSpace(email) && await _repo.FindByEmailAsync(email!, ct) is not null;
+        if (dupEmail) return (false, "email_taken");
+
+        _hasher.Hash(password, out var hash, out var salt);
+        var now = DateTime.UtcNow;
+        var acct = new Account
         {
-            _log.LogWarning("No session found for token hash: {Hash}", tokenHash);
-            return AdminAuthResult.Fail("Invalid or expired token");
-        }
+            Username = username,
+            Email = email,
+            PasswordHash = hash,
+            PasswordSalt = salt,
+            CreatedAt = now,
+            UpdatedAt = now
+        };
+        await _repo.AddAsync(acct, ct);
 
-        var account = session.Account;
-        if (account == null)
-            return AdminAuthResult.Fail("Account not found");
-
-        if (account.IsBanned)
-            return AdminAuthResult.Fail("Account is banned");
-
-        // Relies on enum order, where a higher AccountRole value means more privilege. The default
-        // requirement is Admin.
-        if (account.Role < requiredRole)
-            return AdminAuthResult.Fail($"Insufficient permissions. Required: {requiredRole}, Current: {account.Role}");
-
-        _log.LogDebug("Token validated for user {User} with role {Role}", account.Username, account.Role);
-        return AdminAuthResult.Success(account);
+        _log.LogInformation("Registered account {Username} ({AccountId})", username, acct.Id);
+        return (true, null);
     }
 
-    private static string HashTokenToBase64(string token)
+    public async Task<(bool Ok, string? Error, string? Token, ulong AccountId)> LoginAsync(string usernameOrEmail, string password, string? ip, string? userAgent, TimeSpan? ttl = null, CancellationToken ct = default)
     {
-        using var sha256 = System.Security.Cryptography.SHA256.Create();
-        var hash = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(token));
-        return Convert.ToHexString(hash).ToLowerInvariant();
+        // Sessions last 24 hours unless the caller passes a lifetime.
+        ttl ??= TimeSpan.FromHours(24);
+
+        Account? acct = usernameOrEmail.Contains('@')
+            ? await _repo.FindByEmailAsync(usernameOrEmail!, ct)
+            : await _repo.FindByUsernameAsync(usernameOrEmail!, ct);
+
+        if (acct is null) return (false, "not_found", null, 0);
+        var now1 = DateTime.UtcNow;
+        // A ban with no BannedUntil never ends. A timed ban stops applying once BannedUntil is in
+        // the past; the admin page stores a timed ban with IsBanned false, the admin API with true.
+        if ((acct.IsBanned && acct.BannedUntil is null) || acct.BannedUntil > now1)
+            return (false, "banned", null, 0);
+        // All checks run before Redis is touched, so a rejected attempt never takes the account's
+        // online slot.
+        if (!_hasher.Verify(password, acct.PasswordHash, acct.PasswordSalt))
+            return (false, "bad_credentials", null, 0);
+
+        // Generate token & TTL
+        var tokenBytes = RandomNumberGenerator.GetBytes(32);
+        // 32 random bytes become a 64-character lowercase hex token.
+        var token = Convert.ToHexString(tokenBytes).ToLowerInvariant();
+        // Rounded up to whole seconds for SETEX, e.g. 1.2 s becomes 2 s.
+        var ttlSeconds = (long)Math.Ceiling(ttl.Value.TotalSeconds);
+
+        var onlineKey = $"online:acct:{acct.Id}";
+        var sessKey = $"sess:{token}";
+
+        // The script returns 1 when both keys were written and 0 when another live session already
+        // holds the account.
+        var res = (int)(long)await _redis.Db.ScriptEvaluateAsync(
+            LuaLoginAtom,
+            [onlineKey, sessKey],
+            [token, ttlSeconds, (long)acct.Id]
+        );
+
+        if (res != 1)
+            return (false, "already_online", null, 0);
+
+        // Persist SQL session
+        var tokenHash = Sha256(token);
+        // SQL keeps only the SHA-256 of the token, while Redis uses the raw token in its key.
+        // ExpiresAt uses the same rounded TTL as Redis.
+        await _repo.AddSessionAsync(new Session
+        {
+            AccountId = acct.Id,
+            TokenHash = tokenHash,
+            CreatedAt = DateTime.UtcNow,
+            ExpiresAt = DateTime.UtcNow.AddSeconds(ttlSeconds),
+            CreatedIp = ip,
+            UserAgent = userAgent
+        }, ct);
+
+        return (true, null, token, acct.Id);
+    }
+
+    public async Task<(bool Ok, string? Error, ulong AccountId)> ValidateTokenAsync(string token, CancellationToken ct = default)
+    {
+        if (string.IsNullOrWhiteSpace(token)) return (false, "no_token", 0);
+        var sessKey = $"sess:{token}";
+        var val = await _redis.Db.StringGetAsync(sessKey);
+        if (val.IsNullOrEmpty) return (false, "invalid_or_expired", 0);
+        // The value is the account id that the login script stored as an integer.
+        var accountId = (ulong)(long)val;
+        return (true, null, accountId);
+    }
+
+    /// <summary>
+    /// Must give the same lowercase hex as SessionAudit's hash, or TokenHash lookups there will not
+    /// match.
+    /// </summary>
+    private static string Sha256(string input)
+    {
+        using var sha = SHA256.Create();
+        var bytes = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(input));
+        return Convert.ToHexString(bytes).ToLowerInvariant();
     }
 }
