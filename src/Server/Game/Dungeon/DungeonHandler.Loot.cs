@@ -364,7 +364,7 @@ namespace Server.Game.Dungeon
         /// </summary>
         private async Task AddLootToInventoryAsync(DungeonPlayerSession session, List<LootDrop> loot)
         {
-            var (_, __, ___) = await AddLootToInventoryWithOverflowAsync(session, loot, 0);
+            await AddLootToInventoryWithOverflowAsync(session, loot, 0);
         }
         
         private async Task HandleLootChestOpen(IConnection connection, DungeonPlayerSession session, ReadOnlyMemory<byte> payload, CancellationToken ct)

@@ -17,12 +17,12 @@ public sealed partial class DungeonHandler : IClientMessageHandler
     /// Adds looted items/gold to player's DB inventory and detects overflow.
     /// Items that fit go to looted list, remainder goes to overflow list.
     /// </summary>
-    private async Task<(List<LootDrop> looted, List<LootDrop> overflow, long goldLooted)> AddLootToInventoryWithOverflowAsync(
+    private async Task<(List<LootDrop> looted, List<LootDrop> overflow, long overflowGold)> AddLootToInventoryWithOverflowAsync(
         DungeonPlayerSession session, List<LootDrop> loot, long gold)
     {
         var looted = new List<LootDrop>();
         var overflow = new List<LootDrop>();
-        long goldLooted = 0;
+        long overflowGold = 0;
 
         using var scope = _scopeFactory.CreateScope();
         var context = scope.ServiceProvider.GetRequiredService<GameDbContext>();
@@ -119,7 +119,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
 
         // One save commits all item changes and the gold together.
         await context.SaveChangesAsync();
-        return (looted, overflow, goldLooted);
+        return (looted, overflow, overflowGold);
     }
 
     #endregion
