@@ -247,7 +247,7 @@ namespace Server.Game.Dungeon
             {
                 var ingredients = request.Ingredients.Select(i => (i.ItemDefinitionId, i.Quantity)).ToList();
                 // With no SkillType, null is passed, meaning no skill filter.
-                var skillFilter = request.SkillType.HasValue ? (global::DataServer.Data.Entities.CraftingSkillType?)request.SkillType.Value : null;
+                var skillFilter = (CraftingSkillType?)request.SkillType;
                 
                 var (recipe, alreadyKnown, error) = await _craftingHandler.TryDiscoverRecipeAsync(
                     db, session.CharacterId, ingredients, skillFilter);
@@ -343,9 +343,9 @@ namespace Server.Game.Dungeon
             var account = await db.Accounts.FindAsync(new object[] { session.AccountId }, ct);
             // VIP status is read from the database on every request, so a role change takes effect
             // on the next request.
-            if (account == null || (int)account.Role < 10)
+            if (account == null || account.Role < AccountRole.VipUser)
             {
-                await SendAsync(connection, 614,
+                await SendAsync(connection, PacketId.UiAlertResponse,
                     new { success = false, error = "vip_required", message = "Stash is a VIP feature. Upgrade your account to access it!" }, ct);
                 return;
             }
@@ -386,9 +386,9 @@ namespace Server.Game.Dungeon
             
             // Check VIP status
             var account = await db.Accounts.FindAsync(new object[] { session.AccountId }, ct);
-            if (account == null || (int)account.Role < 10)
+            if (account == null || account.Role < AccountRole.VipUser)
             {
-                await SendAsync(connection, 614,
+                await SendAsync(connection, PacketId.UiAlertResponse,
                     new { success = false, error = "vip_required", message = "Stash is a VIP feature." }, ct);
                 return;
             }
@@ -396,7 +396,7 @@ namespace Server.Game.Dungeon
             // Check if player is in hub (not in dungeon)
             if (session.State != PlayerState.InHub)
             {
-                await SendAsync(connection, 614,
+                await SendAsync(connection, PacketId.UiAlertResponse,
                     new { success = false, error = "not_in_hub", message = "You must be in the hub to access your stash." }, ct);
                 return;
             }
@@ -413,7 +413,7 @@ namespace Server.Game.Dungeon
             
             if (stashItem == null)
             {
-                await SendAsync(connection, 614,
+                await SendAsync(connection, PacketId.UiAlertResponse,
                     new { success = false, error = "item_not_found", message = "Item not found in stash." }, ct);
                 return;
             }
@@ -468,7 +468,7 @@ namespace Server.Game.Dungeon
                 
                 if (emptySlot < 0)
                 {
-                    await SendAsync(connection, 614,
+                    await SendAsync(connection, PacketId.UiAlertResponse,
                         new { success = false, error = "inventory_full", message = "Your inventory is full!" }, ct);
                     return;
                 }
@@ -493,7 +493,7 @@ namespace Server.Game.Dungeon
             // A single SaveChanges commits the inventory and stash changes together.
             await db.SaveChangesAsync(ct);
             
-            await SendAsync(connection, 614,
+            await SendAsync(connection, PacketId.UiAlertResponse,
                 new { success = true, message = "Item withdrawn from stash." }, ct);
             
             // Refresh inventory and stash

@@ -21,7 +21,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         // Entering again while in a dungeon is refused with ok false on the same 301 reply code.
         if (session.State == PlayerState.InDungeon)
         {
-            await SendAsync(connection, 301, new { ok = false, error = "already_in_dungeon" }, ct);
+            await SendAsync(connection, MsgType.S_DungeonEnter, new { ok = false, error = "already_in_dungeon" }, ct);
             return;
         }
 
@@ -184,7 +184,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         }
 
         // Send enriched response with layout, visual tiles, and other players
-        await SendAsync(connection, 301, new
+        await SendAsync(connection, MsgType.S_DungeonEnter, new
         {
             ok = true,
             dungeonId = dungeonId.ToString(),
@@ -241,7 +241,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
 
         // Removal comes first so the hub state is built after the player has left.
         await RemoveFromDungeonAsync(session, false, ct);
-        await SendAsync(connection, 200, GetHubState(session.Character), ct);
+        await SendAsync(connection, (int)GameOpCode.HubState, GetHubState(session.Character), ct);
     }
 
     // ============= INPUT HANDLERS =============
@@ -391,7 +391,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         }, ct);
 
         await RemoveFromDungeonAsync(session, true, ct);
-        await SendAsync(connection, 200, GetHubState(session.Character), ct);
+        await SendAsync(connection, (int)GameOpCode.HubState, GetHubState(session.Character), ct);
     }
 
     // ============= HOTBAR =============

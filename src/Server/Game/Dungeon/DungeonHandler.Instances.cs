@@ -42,7 +42,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
             (bracketMin, bracketMax) = DungeonInstance.GetLevelBracket(bracketMin);
 
             // Validate the bracket is reasonable (within 50 levels of the player)
-            if (Math.Abs(bracketMin - playerLevel) > STASH_SLOTS)
+            if (Math.Abs(bracketMin - playerLevel) > 50)
             {
                 await SendAsync(connection, MsgType.S_DungeonEnter, new {
                     ok = false,
@@ -273,7 +273,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         // Create player instance in simulation
         var layout = instance.Simulation.Layout;
         // Rooms[0] is the spawn room, so every layout must contain at least one room.
-        var spawnPos = layout.Rooms[0]; // Spawn in first room
+        var spawnRoom = layout.Rooms[0]; // Spawn in first room
 
         // Positions are in pixels, at 32 per tile, with a jitter of -20..19 pixels because the
         // upper bound of Next is exclusive. A room center at tile 5 gives X between 140 and 179.
@@ -282,8 +282,8 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         {
             CharacterId = session.CharacterId,
             CharacterName = session.Character.Name,
-            X = spawnPos.CenterX * 32 + Random.Shared.Next(-20, 20),
-            Y = spawnPos.CenterY * 32 + Random.Shared.Next(-20, 20),
+            X = spawnRoom.CenterX * 32 + Random.Shared.Next(-20, 20),
+            Y = spawnRoom.CenterY * 32 + Random.Shared.Next(-20, 20),
             Health = session.Character.CurrentHealth,
             MaxHealth = DungeonCharacterStats.GetMaxHealth(session.Character),
             Mana = session.Character.CurrentMana,

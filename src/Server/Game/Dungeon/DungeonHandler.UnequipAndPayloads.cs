@@ -52,7 +52,7 @@ public sealed partial class DungeonHandler : IClientMessageHandler
         var item = await context.Set<DataServer.Data.Entities.DungeonCharacterItem>()
             .FirstOrDefaultAsync(i => i.CharacterId == session.CharacterId &&
                                       i.IsEquipped == true &&
-                                      (int?)i.EquipSlot == (int)equipSlot, ct);
+                                      i.EquipSlot == equipSlot, ct);
 
         if (item == null) return;
 

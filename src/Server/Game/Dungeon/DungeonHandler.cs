@@ -118,7 +118,7 @@ namespace Server.Game.Dungeon
             await LoadMobDefinitionsAsync();
             await _lootService!.InitializeAsync();
             await SubscribeToBroadcastChannelAsync();
-            _tickTimer = new Timer(TickAll, null, 0, STASH_SLOTS);
+            _tickTimer = new Timer(TickAll, null, 0, 1000 / DungeonSimulation.TicksPerSecond);
             _initialized = true;
             _log.LogInformation("DungeonHandler initialized on pod {PodId} with {MobCount} mob definitions", _podId, _mobDefinitions.Count);
         }
@@ -541,12 +541,12 @@ namespace Server.Game.Dungeon
         }
 
         /// <summary>
-        /// The reply reuses the request opcode to carry the hub state.
+        /// The reply (HubState) has the same opcode number as the request.
         /// </summary>
         private async Task HandleHubStateRequest(IConnection connection, DungeonPlayerSession session, CancellationToken ct)
         {
             var hubState = GetHubState(session.Character);
-            await SendAsync(connection, DungeonOpCodes.HubStateRequest, hubState, ct);
+            await SendAsync(connection, (int)GameOpCode.HubState, hubState, ct);
         }
 
         /// <summary>
@@ -610,7 +610,7 @@ namespace Server.Game.Dungeon
             await db.SaveChangesAsync(ct);
 
             // Send updated hub state
-            await SendAsync(connection, DungeonOpCodes.HubStateRequest, GetHubState(character), ct);
+            await SendAsync(connection, (int)GameOpCode.HubState, GetHubState(character), ct);
         }
     }
 }

@@ -32,12 +32,12 @@ public sealed partial class DungeonHandler
         var db = scope.ServiceProvider.GetRequiredService<GameDbContext>();
 
         // Find free inventory slots
-        var equippedInventoryItems = await db.Set<DungeonCharacterItem>()
+        var unequippedItems = await db.Set<DungeonCharacterItem>()
             .Where(i => i.CharacterId == session.CharacterId && i.IsEquipped == false)
             .ToListAsync(ct);
         // Slots held by the character's unequipped items. Each claimed slot is added here so two
         // chest items never get the same slot.
-        var usedSlots = equippedInventoryItems.Select(i => i.SlotIndex).ToHashSet();
+        var usedSlots = unequippedItems.Select(i => i.SlotIndex).ToHashSet();
         var obtainedItems = new List<LootChestItem>();
         var moveResult = new List<LootDrop>();
 
