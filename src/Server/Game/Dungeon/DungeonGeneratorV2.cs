@@ -121,18 +121,15 @@ public class DungeonGeneratorV2
         if (cells == null || cells.Count == 0) return false;
         // The template is repeated every Width cells along a horizontal run, or every Height cells
         // along a vertical one. Example: x 10..20 with Width 4 stamps at 10, 14 and 18.
-        int thickness = horizontal ? Math.Max(1, hallway.Width) : Math.Max(1, hallway.Height);
-        int step = horizontal ? Math.Sign(x2 - x1) : Math.Sign(y2 - y1);
-        if (step == 0) step = 1;
+        int stride = horizontal ? Math.Max(1, hallway.Width) : Math.Max(1, hallway.Height);
         // The template is centred across the run. Example: Height 4 on y1 = 10 starts its rows at
         // y = 8.
         var startX = horizontal ? Math.Min(x1, x2) : (x1 - hallway.Width / 2);
         var startY = vertical ? Math.Min(y1, y2) : (y1 - hallway.Height / 2);
-        // For a vertical run this holds the largest y. The loop uses it as the inclusive end of
-        // the run.
-        var endX = horizontal ? Math.Max(x1, x2) : Math.Max(y1, y2);
+        // The inclusive end of the run: the largest x, or the largest y for a vertical run.
+        var runEnd = horizontal ? Math.Max(x1, x2) : Math.Max(y1, y2);
         int run = horizontal ? Math.Min(x1, x2) : Math.Min(y1, y2);
-        for (; run <= endX; run += thickness)
+        for (; run <= runEnd; run += stride)
         {
             int baseX = horizontal ? run : startX;
             int baseY = vertical ? run : startY;
@@ -1329,10 +1326,8 @@ private string? GetRequiredSocketTagFromNeighbor(int neighborTileId, string neig
     var varianceAllOpen = variance.Where(t => _tileSocketsStrict.TryGetValue(t.Id, out var info) && info.IsAllOpen).ToList();
     
     // Track tiles that are not all-Open as a fallback
-    var primaryAllClosed = primary.Where(t => _tileSocketsStrict.TryGetValue(t.Id, out var info) && !info.IsAllOpen).ToList();
-    // Despite the name, these lists hold every family tile that is not all-Open, mixed tiles
-    // included.
-    var varianceAllClosed = variance.Where(t => _tileSocketsStrict.TryGetValue(t.Id, out var info) && !info.IsAllOpen).ToList();
+    var primaryNotAllOpen = primary.Where(t => _tileSocketsStrict.TryGetValue(t.Id, out var info) && !info.IsAllOpen).ToList();
+    var varianceNotAllOpen = variance.Where(t => _tileSocketsStrict.TryGetValue(t.Id, out var info) && !info.IsAllOpen).ToList();
     
     // Cells are filled column by column from the top-left. When a cell is reached, its north and
     // west neighbours are already set, so only those two sides are read for requirements.
@@ -1400,8 +1395,8 @@ private string? GetRequiredSocketTagFromNeighbor(int neighborTileId, string neig
                         // Lenient path: filter by edge compatibility, prefer all-Open for connectivity
                         var lenientAllOpen = primaryAllOpen.Where(IsEdgeCompatible).ToList();
                         var lenientVarianceAllOpen = varianceAllOpen.Where(IsEdgeCompatible).ToList();
-                        var lenientAllClosed = primaryAllClosed.Where(IsEdgeCompatible).ToList();
-                        var lenientVarianceAllClosed = varianceAllClosed.Where(IsEdgeCompatible).ToList();
+                        var lenientNotAllOpen = primaryNotAllOpen.Where(IsEdgeCompatible).ToList();
+                        var lenientVarianceNotAllOpen = varianceNotAllOpen.Where(IsEdgeCompatible).ToList();
 
                         // Weighted selection: prefer all-Open tiles for internal connectivity
                         bool useVariance = _rng.NextDouble() < 0.25;
@@ -1418,12 +1413,12 @@ private string? GetRequiredSocketTagFromNeighbor(int neighborTileId, string neig
                         {
                             // Non-all-Open tiles are used only when no all-Open tile meets the
                             // edge requirements.
-                            if (useVariance && lenientVarianceAllClosed.Count > 0)
-                                chosen = lenientVarianceAllClosed[_rng.Next(lenientVarianceAllClosed.Count)];
-                            else if (lenientAllClosed.Count > 0)
-                                chosen = lenientAllClosed[_rng.Next(lenientAllClosed.Count)];
-                            else if (lenientVarianceAllClosed.Count > 0)
-                                chosen = lenientVarianceAllClosed[_rng.Next(lenientVarianceAllClosed.Count)];
+                            if (useVariance && lenientVarianceNotAllOpen.Count > 0)
+                                chosen = lenientVarianceNotAllOpen[_rng.Next(lenientVarianceNotAllOpen.Count)];
+                            else if (lenientNotAllOpen.Count > 0)
+                                chosen = lenientNotAllOpen[_rng.Next(lenientNotAllOpen.Count)];
+                            else if (lenientVarianceNotAllOpen.Count > 0)
+                                chosen = lenientVarianceNotAllOpen[_rng.Next(lenientVarianceNotAllOpen.Count)];
                         }
                     }
                 }

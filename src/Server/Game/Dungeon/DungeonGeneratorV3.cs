@@ -602,14 +602,14 @@ public class DungeonGeneratorV3
 
             // The count uses the room's full bounding rectangle, not how many cells are actually
             // walkable.
-            int floorTiles = room.Width * room.Height;
+            int roomArea = room.Width * room.Height;
             // The densities are divided by 1000, so they act as per-mille values even though the
             // log shows them as percentages. A 12x10 room has 120 cells, and at decoration density
             // 30 that gives 3600 / 1000 = 3 decorations. Integer division means small rooms or low
             // densities round down to 0.
-            int decorTarget = (floorTiles * _decorationDensity) / 1000;
-            int trapTarget = canHaveTraps ? (floorTiles * _trapDensity) / 1000 : 0;
-            int containerTarget = (floorTiles * _containerDensity) / 1000;
+            int decorTarget = (roomArea * _decorationDensity) / 1000;
+            int trapTarget = canHaveTraps ? (roomArea * _trapDensity) / 1000 : 0;
+            int containerTarget = (roomArea * _containerDensity) / 1000;
 
             // Decorations, then containers, then traps take the free cells in that order. A failed
             // position search skips that object without retrying, so each target is a maximum.
@@ -874,14 +874,12 @@ public class DungeonGeneratorV3
     {
         Log($" Stamping room template '{template.Name}' at ({room.X},{room.Y})");
 
-        var jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-
         //  Read tile grid and carve walkable area AND place tiles
         if (!string.IsNullOrEmpty(template.TileGridJson))
         {
             try
             {
-                var tiles = JsonSerializer.Deserialize<List<RoomTilePlacement>>(template.TileGridJson, jsonOptions);
+                var tiles = JsonSerializer.Deserialize<List<RoomTilePlacement>>(template.TileGridJson, _jsonOptions);
                 if (tiles != null)
                 {
                     foreach (var t in tiles)
@@ -945,7 +943,7 @@ public class DungeonGeneratorV3
         {
             try
             {
-                var objects = JsonSerializer.Deserialize<List<BuilderObjectPlacement>>(template.ObjectPlacementsJson, jsonOptions);
+                var objects = JsonSerializer.Deserialize<List<BuilderObjectPlacement>>(template.ObjectPlacementsJson, _jsonOptions);
                 if (objects != null)
                 {
                     foreach (var obj in objects)

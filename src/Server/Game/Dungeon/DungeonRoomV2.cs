@@ -27,9 +27,9 @@ public class DungeonRoomV2 : DungeonRoom
     /// </summary>
     public ConnectionPoint? GetConnectionPoint(string direction)
     {
-        var ex = ConnectionPoints.FirstOrDefault(c => c.Direction.Equals(direction, StringComparison.OrdinalIgnoreCase));
+        var declared = ConnectionPoints.FirstOrDefault(c => c.Direction.Equals(direction, StringComparison.OrdinalIgnoreCase));
         // Coordinates are room-local. For a 10x7 room, north is (5,0) and east is (9,3).
-        return ex ?? direction.ToLower() switch { "north" => new ConnectionPoint { X = Width / 2, Y = 0, Direction = "north", Width = 3 }, "south" => new ConnectionPoint { X = Width / 2, Y = Height - 1, Direction = "south", Width = 3 }, "east" => new ConnectionPoint { X = Width - 1, Y = Height / 2, Direction = "east", Width = 3 }, "west" => new ConnectionPoint { X = 0, Y = Height / 2, Direction = "west", Width = 3 }, _ => ConnectionPoints.FirstOrDefault() };
+        return declared ?? direction.ToLower() switch { "north" => new ConnectionPoint { X = Width / 2, Y = 0, Direction = "north", Width = 3 }, "south" => new ConnectionPoint { X = Width / 2, Y = Height - 1, Direction = "south", Width = 3 }, "east" => new ConnectionPoint { X = Width - 1, Y = Height / 2, Direction = "east", Width = 3 }, "west" => new ConnectionPoint { X = 0, Y = Height / 2, Direction = "west", Width = 3 }, _ => ConnectionPoints.FirstOrDefault() };
     }
     /// <summary>
     /// Converts room-local coordinates to world coordinates by adding the room origin.
