@@ -152,12 +152,12 @@ internal class Program
         app.MapGet("/health/live", () => Results.Ok(new { status = "live" }));
         // Ready only when Redis answers and every check tagged "ready", here the MySQL one, is
         // healthy; any exception becomes 503.
-        app.MapGet("/health/ready", async (IRedisManager rm, HealthCheckService hc) =>
+        app.MapGet("/health/ready", async (IRedisManager redis, HealthCheckService healthChecks) =>
         {
             try
             {
-                var pong = await rm.Db.PingAsync();
-                var report = await hc.CheckHealthAsync(r => r.Tags.Contains("ready"));
+                var pong = await redis.Db.PingAsync();
+                var report = await healthChecks.CheckHealthAsync(r => r.Tags.Contains("ready"));
                 var ok = report.Status == HealthStatus.Healthy;
                 return ok ? Results.Ok(new { status = "ready", redisLatencyMs = pong.TotalMilliseconds }) : Results.StatusCode(503);
             }
@@ -171,7 +171,7 @@ internal class Program
         // Idle sockets get a keep-alive ping every 20 seconds.
         app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
 
-        app.Map("/ws", async (HttpContext httpContext, NetworkManager l) =>
+        app.Map("/ws", async (HttpContext httpContext, NetworkManager manager) =>
         {
             if (!httpContext.WebSockets.IsWebSocketRequest)
             {
@@ -182,7 +182,7 @@ internal class Program
             WebSocket ws = await httpContext.WebSockets.AcceptWebSocketAsync();
             // The connection lasts only while this call runs; returning ends the request and the
             // socket.
-            await l.AcceptWebSocketAsync(httpContext, ws);
+            await manager.AcceptWebSocketAsync(httpContext, ws);
         });
 
         int tcpPort = int.TryParse(Environment.GetEnvironmentVariable("TCP_PORT"), out int parsed) ? parsed : 40000;

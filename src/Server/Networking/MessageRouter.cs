@@ -42,10 +42,10 @@ namespace Server.Networking
             }
             
             // Fallback for ECHO testing only
-            if (message.OpCode == 1)
+            if (message.OpCode == (int)OpCode.SC_Echo)
             {
                 _logger.LogDebug("ECHO from {ConnectionId}", connection.Id);
-                var echo = new ServerMessage(1, message.Payload);
+                var echo = new ServerMessage((int)OpCode.SC_Echo, message.Payload);
                 var bytes = _serializer.Serialize(echo);
                 await connection.SendAsync(bytes, cancellationToken);
                 return;

@@ -185,7 +185,7 @@ namespace Server.Networking
             {
                 _dungeon.OnDisconnect(conn.Id);
                 using var scope = _scopeFactory.CreateScope();
-                var _sessionAudit = scope.ServiceProvider.GetRequiredService<ISessionAudit>();
+                var sessionAudit = scope.ServiceProvider.GetRequiredService<ISessionAudit>();
                 if (_sessions.TryGet(conn.Id, out var accountId, out var token))
                 {
                     // Only bindings with a non-zero account and a token touch Redis.
@@ -203,7 +203,7 @@ namespace Server.Networking
                                 new StackExchange.Redis.RedisKey[] { onlineKey, sessKey },
                                 new StackExchange.Redis.RedisValue[] { token });
                             // Log to DB (defensive)
-                            await _sessionAudit.EndAsync(accountId, token, reason);
+                            await sessionAudit.EndAsync(accountId, token, reason);
 
                             _sessions.Unbind(conn.Id);
                             _log.LogInformation("Logged out account {AccountId} on disconnect", accountId);
@@ -213,7 +213,7 @@ namespace Server.Networking
                             _log.LogWarning(ex, "Failed logout cleanup for account {AccountId}", accountId);
                             // The audit is retried even when the Redis script failed. A second
                             // failure is ignored, and Unbind runs on both paths.
-                            try { await _sessionAudit.EndAsync(accountId, token, reason); } catch { }
+                            try { await sessionAudit.EndAsync(accountId, token, reason); } catch { }
                             _sessions.Unbind(conn.Id);
                         }
                     }

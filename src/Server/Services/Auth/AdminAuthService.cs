@@ -86,7 +86,7 @@ public sealed class AdminAuthService : IAdminAuthService
 
         // Only the hash is compared, so Sessions.TokenHash must hold the lowercase hex SHA-256 of
         // the UTF-8 token, as game login stores it. The 32 hash bytes give a 64-character string.
-        var tokenHash = HashTokenToBase64(token);
+        var tokenHash = HashTokenToHex(token);
         _log.LogDebug("Validating token, computed hash: {Hash}", tokenHash);
         
         // A session matches only if it is unrevoked and ExpiresAt is later than the current UTC
@@ -118,7 +118,7 @@ public sealed class AdminAuthService : IAdminAuthService
         return AdminAuthResult.Success(account);
     }
 
-    private static string HashTokenToBase64(string token)
+    private static string HashTokenToHex(string token)
     {
         using var sha256 = System.Security.Cryptography.SHA256.Create();
         var hash = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(token));

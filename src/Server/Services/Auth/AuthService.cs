@@ -111,10 +111,10 @@ public sealed class AuthService : IAuthService
             : await _repo.FindByUsernameAsync(usernameOrEmail!, ct);
 
         if (acct is null) return (false, "not_found", null, 0);
-        var now1 = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         // A ban with no BannedUntil never ends. A timed ban stops applying once BannedUntil is in
         // the past; the admin page stores a timed ban with IsBanned false, the admin API with true.
-        if ((acct.IsBanned && acct.BannedUntil is null) || acct.BannedUntil > now1)
+        if ((acct.IsBanned && acct.BannedUntil is null) || acct.BannedUntil > now)
             return (false, "banned", null, 0);
         // All checks run before Redis is touched, so a rejected attempt never takes the account's
         // online slot.
