@@ -69,8 +69,7 @@ public class ServerBroadcastService : IServerBroadcastService
     {
         // Reading does not reset the flag. The caller must call ClearAssetRefresh after
         // broadcasting, or the refresh is reported again.
-        var pending = _assetRefreshPending;
-        return pending;
+        return _assetRefreshPending;
     }
 
     /// <summary>

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace SystemRevivalServer.Migrations
 {
     /// <summary>
-    /// 던전 작성 시스템 테이블 생성 마이그레이션 (Phase 1)
+    /// 던전 작성 시스템 테이블 생성 마이그레이션
     /// dungeon_templates, room_templates, tile_definitions, tilemap_sheets 테이블을 생성합니다.
     /// </summary>
     public partial class CreateDungeonAuthoringTables : Migration

@@ -77,12 +77,11 @@ public class CharacterModel : AdminPageModel
         InventoryItems = allItems.Where(i => !i.IsEquipped).OrderBy(i => i.SlotIndex).ToList();
         EquippedItems = allItems.Where(i => i.IsEquipped).ToList();
         
-        var stash = await _db.DungeonStashItems
+        StashItems = await _db.DungeonStashItems
             .Include(s => s.Definition)
             .Where(s => s.CharacterId == Character.Id)
             .OrderBy(s => s.SlotIndex)
             .ToListAsync();
-        StashItems = stash;
     }
 
     public async Task<IActionResult> OnPostUpdateBasicAsync(ulong characterId, string name, int level, long experience, long gold, int unspentStatPoints, int currentHealth, int currentMana)

@@ -43,7 +43,7 @@ WriteLiteral("\n");
         _ => "text-gray-300"
     };
     // Border colour that pairs with rarityColor. It has the same arms and the same gray fallback.
-    var rarityBg = Model.Rarity switch
+    var rarityBorder = Model.Rarity switch
     {
         DataServer.Data.Enums.ItemRarity.Uncommon => "border-green-600",
         DataServer.Data.Enums.ItemRarity.Rare => "border-blue-600",
@@ -66,7 +66,7 @@ WriteAttributeValue(" ", 673, "border", 674, 7, true);
 #line 26 "/Users/devuser/Documents/SystemReviveServer/SystemReviveServer/Services/Admin/Pages/Players/_ItemTooltip.cshtml"
 // This part is flagged non-literal (false), so the runtime HTML-encodes the border class. The
 // fixed parts around it are flagged literal and are written as they stand.
-WriteAttributeValue(" ", 680, rarityBg, 681, 9, false);
+WriteAttributeValue(" ", 680, rarityBorder, 681, 9, false);
 
 #line default
 #line hidden
