@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Server.Tests;
 
-/// <summary>Admin REST API (issue 9) with the Bearer token of a game login, through the real server.</summary>
+/// <summary>Admin REST API with the Bearer token of a game login, through the real server.</summary>
 [Collection("server")]
 public class AdminApiTests : IAsyncLifetime
 {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Server.Tests;
 
-/// <summary>Connection and account jobs (issue 3) through the real server's framed protocol.</summary>
+/// <summary>Connection and account jobs through the real server's framed protocol.</summary>
 [Collection("server")]
 public class ConnectionTests
 {
