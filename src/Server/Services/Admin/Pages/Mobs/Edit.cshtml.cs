@@ -93,27 +93,7 @@ public class EditModel : AdminPageModel
         // Used when the configuration has no CDN base URL.
         CdnBaseUrl = _config["Cdn:BaseUrl"] ?? "https://assets.example";
         
-        AllLootTables = await _db.DungeonLootTables
-            .Where(t => t.IsEnabled)
-            .OrderBy(t => t.Name)
-            .ToListAsync();
-
-        ResistanceTypes = await _db.DamageResistanceTypes
-            .Where(r => r.IsEnabled)
-            .OrderBy(r => r.SortOrder)
-            .ToListAsync();
-
-        AllAbilities = await _db.MobAbilityDefinitions
-            .Where(a => a.IsEnabled)
-            .OrderBy(a => a.Name)
-            .ToListAsync();
-
-        AllAnimations = await _db.MobAnimationDefinitions
-            .Include(a => a.SpriteSheet)
-            .Where(a => a.IsEnabled)
-            .OrderBy(a => a.SpriteSheet.Name)
-            .ThenBy(a => a.Key)
-            .ToListAsync();
+        await LoadPickersAsync();
 
         // An id with no matching row leaves Mob blank (Id 0, so IsNew) without the defaults below.
         if (id.HasValue)
@@ -129,17 +109,7 @@ public class EditModel : AdminPageModel
                     .OrderBy(m => m.Priority)
                     .ToListAsync();
 
-                MobAbilities = await _db.MobAbilityAssignments
-                    .Include(a => a.AbilityDefinition)
-                    .Where(a => a.MobDefinitionId == id.Value)
-                    .OrderBy(a => a.AbilityDefinition.Name)
-                    .ToListAsync();
-
-                MobAnimations = await _db.MobAnimationAssignments
-                    .Include(a => a.AnimationDefinition).ThenInclude(d => d.SpriteSheet)
-                    .Where(a => a.MobDefinitionId == id.Value)
-                    .OrderBy(a => a.AnimationDefinition.Key)
-                    .ToListAsync();
+                await LoadAssignmentsAsync(id.Value);
             }
         }
         else
@@ -167,9 +137,11 @@ public class EditModel : AdminPageModel
         }
     }
 
-    public async Task<IActionResult> OnPostAsync(string action)
+    /// <summary>
+    /// The picker lists the page renders, loaded on get and again before any post renders the page.
+    /// </summary>
+    private async Task LoadPickersAsync()
     {
-        // Page() can return from several points below, and the loot table picker needs this list.
         AllLootTables = await _db.DungeonLootTables
             .Where(t => t.IsEnabled)
             .OrderBy(t => t.Name)
@@ -191,18 +163,28 @@ public class EditModel : AdminPageModel
             .OrderBy(a => a.SpriteSheet.Name)
             .ThenBy(a => a.Key)
             .ToListAsync();
+    }
 
+    private async Task LoadAssignmentsAsync(int mobId)
+    {
         MobAbilities = await _db.MobAbilityAssignments
             .Include(a => a.AbilityDefinition)
-            .Where(a => a.MobDefinitionId == Mob.Id)
+            .Where(a => a.MobDefinitionId == mobId)
             .OrderBy(a => a.AbilityDefinition.Name)
             .ToListAsync();
 
         MobAnimations = await _db.MobAnimationAssignments
             .Include(a => a.AnimationDefinition).ThenInclude(d => d.SpriteSheet)
-            .Where(a => a.MobDefinitionId == Mob.Id)
+            .Where(a => a.MobDefinitionId == mobId)
             .OrderBy(a => a.AnimationDefinition.Key)
             .ToListAsync();
+    }
+
+    public async Task<IActionResult> OnPostAsync(string action)
+    {
+        // Page() can return from several points below, and the page renders these lists.
+        await LoadPickersAsync();
+        await LoadAssignmentsAsync(Mob.Id);
 
         // Handle checkbox for IsEnabled
         Mob.IsEnabled = Request.Form.ContainsKey("Mob.IsEnabled");
