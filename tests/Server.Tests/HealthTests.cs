@@ -1,4 +1,6 @@
 using System.Net;
+using Microsoft.Extensions.Logging.Abstractions;
+using Server.Redis;
 using Xunit;
 
 namespace Server.Tests;
@@ -43,5 +45,26 @@ public class ReadinessTests
             if (!redis.HasExited) redis.Kill();
             await f.DisposeAsync();
         }
+    }
+}
+
+/// <summary>RedisManager's stream bus, called directly on the Redis that the tests use.</summary>
+public class RedisStreamTests
+{
+    [Fact]
+    public async Task GroupReadGivesIdsThatAcknowledgeTheMessages()
+    {
+        await using var redis = new RedisManager(NullLogger<RedisManager>.Instance);
+        var stream = $"test:stream:{Guid.NewGuid():N}";
+        try
+        {
+            Assert.Empty(await redis.StreamReadGroupAsync(stream, "g", "c"));   // creates the group at "$"
+            await redis.StreamAddAsync(stream, "{\"n\":1}");
+            var read = Assert.Single(await redis.StreamReadGroupAsync(stream, "g", "c"));
+            Assert.Equal("{\"n\":1}", (string?)read.Value);
+            await redis.AcknowledgeAsync(stream, "g", read.Id);
+            Assert.Equal(0, (await redis.Db.StreamPendingAsync(stream, "g")).PendingMessageCount);
+        }
+        finally { await redis.Db.KeyDeleteAsync(stream); }
     }
 }

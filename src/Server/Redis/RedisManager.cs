@@ -132,10 +132,11 @@ namespace Server.Redis
         }
 
         /// <summary>
-        /// Create a consumer group (idempotent) and return new messages.
+        /// Create a consumer group (idempotent) and return new messages with their entry ids, which
+        /// AcknowledgeAsync takes once a message is processed.
         /// blockMs > 0 polls until messages arrive or the time runs out.
         /// </summary>
-        public async Task<RedisValue[]> StreamReadGroupAsync(string stream, string group, string consumer, int count = 100, int blockMs = 0)
+        public async Task<(string Id, RedisValue Value)[]> StreamReadGroupAsync(string stream, string group, string consumer, int count = 100, int blockMs = 0)
         {
             // Create group if not exists (ignore error if exists)
             try { await Db.StreamCreateConsumerGroupAsync(stream, group, "$", createStream: true); }
@@ -167,12 +168,12 @@ namespace Server.Redis
                 await Task.Delay(Math.Min(remainingMs, 100));
             }
 
-            // Extract values from stream entries
-            var result = new RedisValue[entries.Length];
+            // Extract ids and values from stream entries
+            var result = new (string Id, RedisValue Value)[entries.Length];
             // Only the first field value of each entry is kept. StreamAddAsync writes a single
             // data field.
             for (int i = 0; i < entries.Length; i++)
-                result[i] = entries[i].Values[0].Value;
+                result[i] = (entries[i].Id.ToString(), entries[i].Values[0].Value);
 
             return result;
         }

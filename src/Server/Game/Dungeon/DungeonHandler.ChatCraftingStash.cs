@@ -107,6 +107,8 @@ namespace Server.Game.Dungeon
                 foreach (var player in dungeon.Simulation.Players.Values)
                 {
                     var targetSession = _playerSessions.Values.Where(p => p.CharacterId == player.CharacterId).FirstOrDefault();
+                    // A player whose connection just closed has no session left; the others still get the message.
+                    if (targetSession == null) continue;
                     await SendAsync(targetSession.Connection, 261,
                         new { sender = senderName, message, type = "normal" }, ct);
                 }
@@ -130,6 +132,7 @@ namespace Server.Game.Dungeon
             foreach (var player in dungeon.Simulation.Players.Values)
             {
                 var session = _playerSessions.Values.Where(p => p.CharacterId == player.CharacterId).FirstOrDefault();
+                if (session == null) continue;
                 await SendAsync(session.Connection, 261,
                     new { sender = "System", message, type = "system" }, ct);
             }

@@ -1003,6 +1003,12 @@ WriteAttributeValue("", 13433, GetSocketBadgeClass(tile.SocketW), 13433, 34, fal
         "                   ");
 
         __tagHelperExecutionContext = __tagHelperScopeManager.Begin("form", global::Microsoft.AspNetCore.Razor.TagHelpers.TagMode.StartTagAndEndTag, "dca533e1a2116838f9b471f6bb9df5e413ea113de64ef501bfe545a886f4c26971804", async() => {
+            // The handler reads tileId for the row and sheetId for its redirect back to this sheet.
+            WriteLiteral("<input type=\"hidden\" name=\"tileId\" value=\"");
+            Write(tile.Id);
+            WriteLiteral("\" /><input type=\"hidden\" name=\"sheetId\" value=\"");
+            Write(Model.Sheet.Id);
+            WriteLiteral("\" />");
             // If confirm returns false, the submit is cancelled.
             WriteLiteral("<button type=\"submit\" class=\"text-red-400 hover:text-red-300\" onclick=\"return confirm(\'Delete this tile definition?\');\">Del</button>");
         }
